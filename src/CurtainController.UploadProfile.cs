@@ -1,0 +1,55 @@
+#pragma warning disable 1591
+
+using System;
+
+namespace CurtainController {
+	[global::Xamarin.Forms.Xaml.XamlFilePathAttribute("C:\\VS2017\\Projects\\CurtainController\\CurtainController\\CurtainController\\UploadProfile.xaml")]
+	[global::Xamarin.Forms.Xaml.XamlCompilationAttribute(global::Xamarin.Forms.Xaml.XamlCompilationOptions.Compile)]
+	public partial class UploadProfile : global::Xamarin.Forms.ContentPage {
+		
+		public UploadProfile() {
+			InitializeComponent();
+		}
+
+        async void OnUploadClicked(object sender, EventArgs e)
+        {
+            AccountDB CurData = (AccountDB)this.BindingContext;
+
+            // A null Profile throws here. An empty name stops before any local write or login.
+            if (CurData.Profile.Length == 0)
+            {
+                await DisplayAlert("Error", "Please enter profile name", "ok");
+                return;
+            }
+            ServerLogin SL = new ServerLogin();
+            SL.account = CurData.Name;
+            SL.password = CurData.Password;
+            // Written before the upload so the sent database holds the profile name and version.
+            await HelperDatabase.database.QueryAsync<AccountDB>("UPDATE [AccountDB] SET Profile=? WHERE ID = '0'", CurData.Profile);
+            await HelperDatabase.database.QueryAsync<AccountDB>("UPDATE [AccountDB] SET DBversion='1.0' WHERE ID = '0'");
+            var resp = await SL.Login();
+            if (resp == 0)
+            {
+                await DisplayAlert("Error", "Re-Login fail", "ok");
+            }
+            else
+            {
+                ManageProfile MP = new ManageProfile();
+                var razlen = await MP.Upload(CurData.Profile, "CurtainSQLite.db3" , 15);
+                // Success needs a positive result and a reply whose first three characters are
+                // ACK.
+                if((razlen <= 0) || (String.Compare(MP.Resp,0,"ACK",0,3)!=0))
+                    await DisplayAlert("Error", "Upload fail", "ok");
+                MP = null;
+            }
+            // Reached on every path past the name check, failures included.
+            await Navigation.PopAsync();
+        }
+
+        async void OnCancelClicked(object sender, EventArgs e)
+        {
+            await Navigation.PopAsync();
+        }
+    }
+}
+#pragma warning restore 1591
