@@ -4,7 +4,6 @@ using Xamarin.Forms.Xaml;
 using System.Windows.Input;
 using System.ComponentModel;
 using System.Collections.ObjectModel;
-using Messages; // For broadcast Message
 using System.Runtime.CompilerServices;
 
 namespace CurtainController
@@ -141,7 +140,7 @@ namespace CurtainController
       if (RunOnce == 1)
       {
         RunOnce = 0;
-        MessagingCenter.Subscribe<SsidMessage>(this, SsidMessage.AppSsidMessage, (sender) =>
+        MessagingCenter.Subscribe<Messages.SsidMessage>(this, Messages.AppSsidMessage, (sender) =>
         {
           thispage.AddSSID = sender.SsidName;
         });
@@ -151,7 +150,7 @@ namespace CurtainController
       {
         GoDeep = 0;
         // Subscribe again because OnDisappearing removed the subscription.
-        MessagingCenter.Subscribe<SsidMessage>(this, SsidMessage.AppSsidMessage, (sender) =>
+        MessagingCenter.Subscribe<Messages.SsidMessage>(this, Messages.AppSsidMessage, (sender) =>
         {
           thispage.AddSSID = sender.SsidName;
         });
@@ -172,7 +171,7 @@ namespace CurtainController
       if(RemovePage == 0)
       {
         DependencyService.Get<IWifiScan>().StopScanWifi();
-        MessagingCenter.Unsubscribe<SsidMessage>(this, SsidMessage.AppSsidMessage);
+        MessagingCenter.Unsubscribe<Messages.SsidMessage>(this, Messages.AppSsidMessage);
       }
     }
   }

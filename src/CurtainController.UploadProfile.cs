@@ -3,7 +3,6 @@
 using System;
 
 namespace CurtainController {
-	[global::Xamarin.Forms.Xaml.XamlFilePathAttribute("C:\\VS2017\\Projects\\CurtainController\\CurtainController\\CurtainController\\UploadProfile.xaml")]
 	[global::Xamarin.Forms.Xaml.XamlCompilationAttribute(global::Xamarin.Forms.Xaml.XamlCompilationOptions.Compile)]
 	public partial class UploadProfile : global::Xamarin.Forms.ContentPage {
 		

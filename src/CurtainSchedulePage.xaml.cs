@@ -4,7 +4,6 @@ using System.Net.Sockets;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using System.Runtime.CompilerServices;
-using CurtainController.Pages;
 
 namespace CurtainController
 

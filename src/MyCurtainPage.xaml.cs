@@ -7,7 +7,6 @@ using Xamarin.Forms.Xaml;
 namespace CurtainController
 {
 	[XamlCompilation(XamlCompilationOptions.Compile)]
-	[global::Xamarin.Forms.Xaml.XamlFilePathAttribute("C:\\VS2017\\Projects\\CurtainController\\CurtainController\\CurtainController\\MyCurtainPage.xaml")]
 	public partial class MyCurtainPage : global::Xamarin.Forms.ContentPage
 	{
 		private static object MyCurtainPagePageViewModel;

@@ -36,7 +36,7 @@ namespace CurtainController
     /// <summary>
     /// Switch that carries its row's schedule, so the Toggled handler knows which schedule changed.
     /// </summary>
-    public class ListSwitch : Switch
+    public class ListSwitch : Xamarin.Forms.Switch
     {
         public static readonly BindableProperty ConfigurationItemProperty =
           BindableProperty.Create("ConfigurationItem", typeof(ItemSchedule),

@@ -1,5 +1,7 @@
 #pragma warning disable 1591
 
+[assembly: global::Xamarin.Forms.Xaml.XamlResourceIdAttribute("CurtainController.SchedulePage.xaml", "SchedulePage.xaml", typeof(global::CurtainController.SchedulePage))]
+
 namespace CurtainController {
     /// <summary>
     ///  Used for XAML compilation.

@@ -185,4 +185,39 @@ namespace CurtainController
         }
 
     }
+
+    /// <summary>
+    /// Sends a file of the local folder to the portal as the logged-in account's profile.
+    /// </summary>
+    public class ManageProfile
+    {
+        public string Resp { get; private set; } = "";
+
+        public async Task<int> Upload(string profile, string fileName, int timeout)
+        {
+            var client = new HttpClient();
+            client.Timeout = new TimeSpan(0, 0, timeout);
+            try
+            {
+                var file = await PCLStorage.FileSystem.Current.LocalStorage.GetFileAsync(fileName);
+                byte[] fileContents;
+                using (var stream = await file.OpenAsync(PCLStorage.FileAccess.ReadAndWrite))
+                {
+                    fileContents = new byte[stream.Length];
+                    stream.Read(fileContents, 0, fileContents.Length);
+                }
+                var requestContent = new MultipartFormDataContent();
+                requestContent.Add(new ByteArrayContent(fileContents), "file", fileName);
+                var response = await client.PostAsync("http://www.device-portal.example/app/manageProfile.php?op=1&n=" +
+                    Uri.EscapeDataString(profile) + "&id=" + Uri.EscapeDataString(App.netvar.SessionID ?? ""), requestContent);
+                Resp = await response.Content.ReadAsStringAsync();
+                return Resp.Length;
+            }
+            catch (Exception)
+            {
+                Resp = "NACK";
+                return -1;
+            }
+        }
+    }
 }
