@@ -33,7 +33,7 @@ namespace Phone
             foreach (Action action in queue.GetConsumingEnumerable())
             {
                 try { action(); }
-                catch (Exception e) { Console.WriteLine("! " + e.GetType().Name + ": " + e.Message); }
+                catch (Exception e) { Console.WriteLine("! " + e); }
             }
         }
     }
@@ -59,6 +59,8 @@ namespace Phone
         public void QuitApplication() => Environment.Exit(0);
         public SizeRequest GetNativeSize(VisualElement view, double widthConstraint, double heightConstraint) => new SizeRequest(new Size(100, 20));
 
+        readonly ConcurrentDictionary<Timer, bool> timers = new ConcurrentDictionary<Timer, bool>();
+
         public void StartTimer(TimeSpan interval, Func<bool> callback)
         {
             Timer timer = null;
@@ -66,9 +68,11 @@ namespace Phone
             {
                 if (callback())
                     timer.Change(interval, Timeout.InfiniteTimeSpan);
-                else
+                else if (timers.TryRemove(timer, out bool _))
                     timer.Dispose();
-            }), null, interval, Timeout.InfiniteTimeSpan);
+            }), null, Timeout.InfiniteTimeSpan, Timeout.InfiniteTimeSpan);
+            timers[timer] = true;
+            timer.Change(interval, Timeout.InfiniteTimeSpan);
         }
 
         class TimerTicker : Ticker

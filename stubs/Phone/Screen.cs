@@ -21,6 +21,7 @@ namespace Phone
         {
             MessagingCenter.Subscribe<Page, AlertArguments>(this, Page.AlertSignalName, (page, args) => { alerts.Add(args); Refresh(); });
             Console.WriteLine(Help);
+            Refresh();
             Device.StartTimer(TimeSpan.FromMilliseconds(200), () => { Refresh(); return true; });
         }
 
