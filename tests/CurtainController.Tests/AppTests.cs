@@ -12,11 +12,11 @@ namespace CurtainController.Tests
         [Fact]
         public void StartOpensTheDatabaseStartsPollingAndWarnsWithoutWifi()
         {
-            string dataHome = PhoneRun.NewDataHome();
-            using (var db = PhoneRun.Seed(dataHome))
+            string dataHome = StubRun.NewDataHome();
+            using (var db = StubRun.Seed(dataHome))
                 db.Insert(new WifiDeviceDB { Name = "Controller#1", UUID = "3f2a1c11-0b7e-4d2a-9c11-a0b1c2d3e499", IpAddr = "192.168.10.19", Online = true, Counter = 3 });
             // A network of its own with no link up: the phone is not on Wi-Fi.
-            using var phone = new PhoneRun(dataHome, prefix: "unshare", prefixArgs: "-n");
+            using var phone = StubRun.Phone(dataHome, network: "");
             string screen = phone.WaitFor("ALERT Info: Please check wifi conectivity");
             foreach (string tile in new[] { "My Curtain", "Schedule", "Device Manager", "Direct Control", "My Account", "About" })
                 Assert.Contains("\n" + tile + "\n", screen);
@@ -32,7 +32,7 @@ namespace CurtainController.Tests
         [Fact]
         public void TilesAndMenuOpenEachPage()
         {
-            using var phone = new PhoneRun();
+            using var phone = StubRun.Phone();
             phone.WaitFor(Home);
             foreach (string page in new[] { "My Curtain", "Schedule", "Device Manager", "Direct Control", "My Account", "About" })
             {
@@ -50,7 +50,7 @@ namespace CurtainController.Tests
         [Fact]
         public void AboutCountsClicks()
         {
-            using var phone = new PhoneRun();
+            using var phone = StubRun.Phone();
             phone.WaitFor(Home);
             phone.Do("tap About", "You clicked 0 times.");
             phone.Do("tap Click me", "You clicked 1 times");
@@ -60,7 +60,7 @@ namespace CurtainController.Tests
         [Fact]
         public void MyAccountLoggedOutOffersLogInAndRefusesProfiles()
         {
-            using var phone = new PhoneRun();
+            using var phone = StubRun.Phone();
             phone.WaitFor(Home);
             phone.Do("tap My Account", "You're not log in");
             phone.Do("tap Log In", "== Log In ==");
@@ -74,21 +74,21 @@ namespace CurtainController.Tests
 
         static int[] Rows(string dataHome)
         {
-            using var db = PhoneRun.Seed(dataHome);
+            using var db = StubRun.Seed(dataHome);
             return new[] { db.Table<WifiDeviceDB>().Count(), db.Table<ControlGroupDB>().Count(), db.Table<DevInGroupDB>().Count(), db.Table<ScheduleDB>().Count() };
         }
 
         static int[] Reset(string button, params string[] answers)
         {
-            string dataHome = PhoneRun.NewDataHome();
-            using (var db = PhoneRun.Seed(dataHome))
+            string dataHome = StubRun.NewDataHome();
+            using (var db = StubRun.Seed(dataHome))
             {
                 db.Insert(new WifiDeviceDB { Name = "Controller#1", UUID = "3f2a1c11-0b7e-4d2a-9c11-a0b1c2d3e499", IpAddr = "192.168.10.19" });
                 db.Insert(new ControlGroupDB { Name = "CtrlGroup#1", Position = 1 });
                 db.Insert(new DevInGroupDB { GroupID = 1, DevID = 1, DevPort = 0x101 });
                 db.Insert(new ScheduleDB { GroupID = 1, Time = 0x0730, Enable = true });
             }
-            using (var phone = new PhoneRun(dataHome))
+            using (var phone = StubRun.Phone(dataHome))
             {
                 phone.WaitFor(Home);
                 phone.Do("tap My Account", "You're not log in");
@@ -117,7 +117,7 @@ namespace CurtainController.Tests
         [Fact]
         public void ScheduleNeedsAControlGroup()
         {
-            using var phone = new PhoneRun();
+            using var phone = StubRun.Phone();
             phone.WaitFor(Home);
             phone.Do("tap Schedule", "== Schedule ==");
             phone.Do("tap Add", "ALERT Error: Not have any control group");

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Threading;
 using SQLite;
@@ -11,10 +12,10 @@ using Xunit;
 namespace CurtainController.Tests
 {
     /// <summary>
-    /// Runs the phone stand-in as a user does, in its own process with its own app folder, types
-    /// commands and waits for what its screen shows.
+    /// Runs a stand-in in its own process: the phone as a user does, with its own app folder, typing
+    /// commands and waiting for what its screen shows; or a controller of the test's own.
     /// </summary>
-    public sealed class PhoneRun : IDisposable
+    public sealed class StubRun : IDisposable
     {
         public static readonly string Root = FindRoot();
         readonly Process process;
@@ -50,23 +51,42 @@ namespace CurtainController.Tests
             return db;
         }
 
-        public PhoneRun(string dataHome = null, bool ios = false, string prefix = null, string prefixArgs = null)
+        /// <summary>
+        /// The phone; with a network setup it runs in a network of its own made by that shell
+        /// script ("" for one with no link up).
+        /// </summary>
+        public static StubRun Phone(string dataHome = null, bool ios = false, string network = null)
         {
-            DataHome = dataHome ?? NewDataHome();
-            var start = new ProcessStartInfo(prefix ?? "dotnet")
+            dataHome ??= NewDataHome();
+            string run = "exec dotnet " + Dll("Phone") + (ios ? " --ios" : "");
+            return network == null ? new StubRun(dataHome, "dotnet", Dll("Phone"), ios ? "--ios" : null)
+                : new StubRun(dataHome, "unshare", "-n", "sh", "-c", network + run);
+        }
+
+        /// <summary>A network of the phone's own: a Wi-Fi link that is up, with nothing else on it.</summary>
+        public const string EmptyWifi = "ip link set lo up; ip link add wlan0 type veth peer name ap0; ip link set ap0 up; ip link set wlan0 up; ip addr add 192.168.10.2/24 dev wlan0; ip route add 239.0.0.0/8 dev wlan0; ";
+
+        public static StubRun Curtain(string ip, string uuid, params string[] more)
+        {
+            var curtain = new StubRun(null, "dotnet", new[] { Dll("Curtain"), "--ip", ip, "--serial", "4O2I" + ip.Replace(".", ""), "--uuid", uuid }.Concat(more).ToArray());
+            curtain.WaitFor(" at " + ip);
+            return curtain;
+        }
+
+        StubRun(string dataHome, string program, params string[] args)
+        {
+            DataHome = dataHome;
+            var start = new ProcessStartInfo(program)
             {
                 RedirectStandardInput = true,
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
             };
-            if (prefixArgs != null)
-                start.ArgumentList.Add(prefixArgs);
-            if (prefix != null)
-                start.ArgumentList.Add("dotnet");
-            start.ArgumentList.Add(Dll("Phone"));
-            if (ios)
-                start.ArgumentList.Add("--ios");
-            start.Environment["XDG_DATA_HOME"] = DataHome;
+            foreach (string arg in args)
+                if (arg != null)
+                    start.ArgumentList.Add(arg);
+            if (dataHome != null)
+                start.Environment["XDG_DATA_HOME"] = DataHome;
             process = Process.Start(start);
             process.OutputDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
             process.ErrorDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
@@ -75,6 +95,9 @@ namespace CurtainController.Tests
         }
 
         public string Output { get { lock (output) return output.ToString(); } }
+
+        /// <summary>The screen printed last.</summary>
+        public string Screen { get { string all = Output; return all.Substring(all.LastIndexOf("--------\n") + 9); } }
 
         public void Send(string command)
         {
@@ -106,6 +129,8 @@ namespace CurtainController.Tests
         }
 
         public bool Exited(int seconds = 10) => process.WaitForExit(seconds * 1000);
+
+        public void Stop() => Dispose();
 
         public void Dispose()
         {
