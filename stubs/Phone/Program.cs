@@ -22,6 +22,7 @@ namespace Phone
     {
         readonly BlockingCollection<Action> queue = new BlockingCollection<Action>();
         public int ThreadId = Environment.CurrentManagedThreadId;
+        public Action AfterEach = () => { };
 
         public override void Post(SendOrPostCallback d, object state) => queue.Add(() => d(state));
         public override void Send(SendOrPostCallback d, object state) => Post(d, state);
@@ -32,7 +33,7 @@ namespace Phone
             SetSynchronizationContext(this);
             foreach (Action action in queue.GetConsumingEnumerable())
             {
-                try { action(); }
+                try { action(); AfterEach(); }
                 catch (Exception e) { Console.WriteLine("! " + e); }
             }
         }
@@ -110,6 +111,7 @@ namespace Phone
                 var app = new App();
                 app.SendStart();
                 screen.Start();
+                main.AfterEach = screen.Refresh;
             });
             new Thread(() =>
             {

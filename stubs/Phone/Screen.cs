@@ -25,9 +25,19 @@ namespace Phone
             Device.StartTimer(TimeSpan.FromMilliseconds(200), () => { Refresh(); return true; });
         }
 
+        static readonly HashSet<NavigationPage> rendered = new HashSet<NavigationPage>();
+
         static Page Leaf(Page page)
         {
             page.IsPlatformEnabled = true;
+            // As a renderer does, a pop finishes a moment later, after the code that asked for it.
+            if (page is NavigationPage shownNav && rendered.Add(shownNav))
+                ((INavigationPageController)shownNav).PopRequested += (s, e) =>
+                {
+                    var popped = new System.Threading.Tasks.TaskCompletionSource<bool>();
+                    e.Task = popped.Task;
+                    Device.BeginInvokeOnMainThread(() => popped.SetResult(true));
+                };
             if (page is MasterDetailPage md)
                 return Leaf(md.IsPresented ? md.Master : md.Detail);
             if (page is NavigationPage nav && nav.CurrentPage != null)
@@ -35,7 +45,7 @@ namespace Phone
             return page;
         }
 
-        void Refresh()
+        public void Refresh()
         {
             Page leaf = Leaf(Application.Current.MainPage);
             if (leaf != shown)
@@ -78,7 +88,7 @@ namespace Phone
             {
                 case Label l: if (!string.IsNullOrEmpty(l.Text)) lines.Add(l.Text + Mark(l)); break;
                 case Button b: lines.Add("[" + b.Text + Mark(b) + "]"); break;
-                case Entry en: lines.Add("<" + en.Placeholder + ": " + en.Text + ">"); break;
+                case Entry en: lines.Add("<" + en.Placeholder + ": " + en.Text + (en.IsEnabled ? "" : " (locked)") + ">"); break;
                 case Xamarin.Forms.Switch s: lines.Add("{switch " + (s.IsToggled ? "on" : "off") + "}"); break;
                 case Picker p: lines.Add("(" + p.Title + ": " + (p.SelectedIndex >= 0 && p.SelectedIndex < p.Items.Count ? p.Items[p.SelectedIndex] : "-") + " | " + string.Join(", ", p.Items) + ")"); break;
                 case TimePicker t: lines.Add("(time " + t.Time.ToString(@"hh\:mm") + ")"); break;
@@ -182,7 +192,6 @@ namespace Phone
                 default: done = false; break;
             }
             Console.WriteLine(done ? "> " + line : "? " + line + "  (" + Help + ")");
-            Refresh();
         }
 
         bool Tap(string arg)

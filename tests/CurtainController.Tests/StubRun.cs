@@ -128,6 +128,19 @@ namespace CurtainController.Tests
             return WaitFor(text, seconds);
         }
 
+        /// <summary>Waits until a log of the LAN's own stand-ins shows the text.</summary>
+        public static void WaitForLog(string name, string text, int seconds = 20)
+        {
+            string path = Path.Combine(Environment.GetEnvironmentVariable("LAN_LOGS") ?? "", name + ".log");
+            var clock = Stopwatch.StartNew();
+            while (!File.ReadAllText(path).Contains(text))
+            {
+                if (clock.Elapsed.TotalSeconds > seconds)
+                    throw new Xunit.Sdk.XunitException("Not logged: " + text + "\n" + File.ReadAllText(path));
+                Thread.Sleep(100);
+            }
+        }
+
         public bool Exited(int seconds = 10) => process.WaitForExit(seconds * 1000);
 
         public void Stop() => Dispose();
