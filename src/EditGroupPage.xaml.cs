@@ -225,7 +225,7 @@ namespace CurtainController
             
             // Clears draft rows left over from an earlier page before the saved rows are copied
             // in.
-            HelperDatabase.database.QueryAsync<DevInGroupDB>("DELETE FROM [DevInGroupDB] WHERE GroupID = '-1'");
+            HelperDatabase.database.QueryAsync<DevInGroupDB>("DELETE FROM [DevInGroupDB] WHERE GroupID = '-1'").Wait();
             List<ControlGroupDB> lstControlGroupDB = HelperDatabase.database.QueryAsync<ControlGroupDB>("SELECT * FROM [ControlGroupDB] WHERE Name=?", vm.GroupName).Result;
             // The group is found by name. If there is no match, the page stays in new-group mode.
             if (lstControlGroupDB.Count == 0)
@@ -240,7 +240,7 @@ namespace CurtainController
             foreach(DevInGroupDB lst in lstDevInGroup)
             {
                 lst.GroupID = -1;
-                HelperDatabase.database.InsertAsync(lst);
+                HelperDatabase.database.InsertAsync(lst).Wait();
             }
 
 

@@ -83,7 +83,7 @@ namespace CurtainController.Tests
         [Fact]
         public void PollingFindsControllersByUuidAndFollowsTheirState()
         {
-            var curtain = StubRun.Curtain(OwnIp, OwnUuid);
+            using var curtain = StubRun.Curtain(OwnIp, OwnUuid);
             using var phone = PhoneWith(" - Controller#1  " + OwnIp + "  [Control*]", Own("192.168.10.14"));
             curtain.Stop();
             phone.WaitFor("[Offline]", 40);
@@ -94,7 +94,7 @@ namespace CurtainController.Tests
         [Fact]
         public void ControlMovesTheChosenChannelsAndReportsFailures()
         {
-            var curtain = StubRun.Curtain(OwnIp, OwnUuid, "--fw", "1.23", "--wifi", "2.05");
+            using var curtain = StubRun.Curtain(OwnIp, OwnUuid, "--fw", "1.23", "--wifi", "2.05");
             using var phone = PhoneWith("[Control*]", Own());
             phone.Do("tap Control", "[1*]  [2]  [3]  [4]  [All]");
             phone.Do("tap 2", "[2*]");
