@@ -73,6 +73,7 @@ namespace CurtainController
                     }
                     else
                     {
+                        ret = 0;
                         if (string.Compare(myAccount.Profile, 0, "Log In", 0, 6) == 0)
                         {
                             await DisplayAlert("Error", "Log in fail", "ok");
