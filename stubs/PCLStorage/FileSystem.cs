@@ -6,14 +6,12 @@ using System.Threading.Tasks;
 
 namespace PCLStorage
 {
-    public enum CreationCollisionOption { GenerateUniqueName, ReplaceExisting, FailIfExists, OpenIfExists }
+    public enum CreationCollisionOption { ReplaceExisting }
 
-    public enum FileAccess { Read, ReadAndWrite }
+    public enum FileAccess { ReadAndWrite }
 
     public interface IFile
     {
-        string Name { get; }
-        string Path { get; }
         Task<Stream> OpenAsync(FileAccess fileAccess);
     }
 
@@ -55,10 +53,7 @@ namespace PCLStorage
             public Task<IFile> CreateFileAsync(string desiredName, CreationCollisionOption option)
             {
                 string path = System.IO.Path.Combine(Path, desiredName);
-                if (option == CreationCollisionOption.FailIfExists && File.Exists(path))
-                    throw new IOException("File already exists: " + path);
-                if (option == CreationCollisionOption.ReplaceExisting || !File.Exists(path))
-                    File.WriteAllBytes(path, new byte[0]);
+                File.WriteAllBytes(path, new byte[0]);
                 return Task.FromResult<IFile>(new LocalFile(path));
             }
 
@@ -73,18 +68,13 @@ namespace PCLStorage
 
         class LocalFile : IFile
         {
-            public LocalFile(string path) { Path = path; }
+            readonly string path;
 
-            public string Name => System.IO.Path.GetFileName(Path);
-
-            public string Path { get; }
+            public LocalFile(string path) { this.path = path; }
 
             public Task<Stream> OpenAsync(FileAccess fileAccess)
             {
-                Stream stream = fileAccess == FileAccess.Read
-                    ? new FileStream(Path, FileMode.Open, System.IO.FileAccess.Read, FileShare.ReadWrite)
-                    : new FileStream(Path, FileMode.Open, System.IO.FileAccess.ReadWrite, FileShare.ReadWrite);
-                return Task.FromResult(stream);
+                return Task.FromResult<Stream>(new FileStream(path, FileMode.Open, System.IO.FileAccess.ReadWrite, FileShare.ReadWrite));
             }
         }
     }

@@ -7,7 +7,7 @@ using Plugin.Connectivity.Abstractions;
 
 namespace Plugin.Connectivity.Abstractions
 {
-    public enum ConnectionType { Cellular, WiFi, Desktop, Wimax, Other, Bluetooth }
+    public enum ConnectionType { WiFi, Other }
 
     public interface IConnectivity
     {
@@ -39,7 +39,7 @@ namespace Plugin.Connectivity
                     // Linux names wireless interfaces "wl..." and does not always report their type.
                     return UpInterfaces().Select(n =>
                         n.NetworkInterfaceType == NetworkInterfaceType.Wireless80211 || n.Name.StartsWith("wl")
-                            ? ConnectionType.WiFi : ConnectionType.Desktop).Distinct().ToList();
+                            ? ConnectionType.WiFi : ConnectionType.Other).Distinct().ToList();
                 }
             }
         }

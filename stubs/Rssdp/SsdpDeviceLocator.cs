@@ -20,7 +20,7 @@ namespace Rssdp.Infrastructure
         public const int MulticastPort = 1900;
 
         /// <summary>Reads the headers of an SSDP message ("NAME: value" lines) into a dictionary.</summary>
-        public static Dictionary<string, string> ParseHeaders(string message)
+        internal static Dictionary<string, string> ParseHeaders(string message)
         {
             var headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             foreach (string line in message.Split(new[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries).Skip(1))
@@ -47,8 +47,7 @@ namespace Rssdp
     public class DiscoveredSsdpDevice
     {
         public Uri DescriptionLocation { get; set; }
-        public string NotificationType { get; set; }
-        public string Usn { get; set; }
+        internal string Usn { get; set; }
 
         /// <summary>Fetches and reads the device's description document.</summary>
         public async Task<SsdpDevice> GetDeviceInfo()
@@ -98,7 +97,7 @@ namespace Rssdp
         {
             if (!headers.TryGetValue("LOCATION", out string location) || !headers.TryGetValue(typeHeader, out string type) || !Matches(type))
                 return null;
-            var device = new DiscoveredSsdpDevice { DescriptionLocation = new Uri(location), NotificationType = type, Usn = headers.TryGetValue("USN", out string usn) ? usn : location };
+            var device = new DiscoveredSsdpDevice { DescriptionLocation = new Uri(location), Usn = headers.TryGetValue("USN", out string usn) ? usn : location };
             bool isNew;
             lock (announced)
                 isNew = announced.Add(device.Usn);

@@ -7,7 +7,6 @@ namespace CurtainController.Tests
     /// <summary>The app's start and its pages that need no controller, driven on the phone's screen.</summary>
     public class AppTests
     {
-        const string Home = "== Curtain Controller ==";
 
         [Fact]
         public void StartOpensTheDatabaseStartsPollingAndWarnsWithoutWifi()
@@ -33,25 +32,25 @@ namespace CurtainController.Tests
         public void TilesAndMenuOpenEachPage()
         {
             using var phone = StubRun.Phone();
-            phone.WaitFor(Home);
+            phone.WaitFor(StubRun.Home);
             foreach (string page in new[] { "My Curtain", "Schedule", "Device Manager", "Direct Control", "My Account", "About" })
             {
                 phone.Do("tap " + page, "== " + page + " ==");
-                phone.Do("back", Home);
+                phone.Do("back", StubRun.Home);
             }
             foreach (string page in new[] { "My Curtain", "Schedule", "Device Manager", "Direct Control", "My Account", "About" })
             {
                 phone.Do("menu", "== Menu ==");
                 phone.Do("select " + page, "== " + page + " ==");
             }
-            phone.Do("back", Home);
+            phone.Do("back", StubRun.Home);
         }
 
         [Fact]
         public void AboutCountsClicks()
         {
             using var phone = StubRun.Phone();
-            phone.WaitFor(Home);
+            phone.WaitFor(StubRun.Home);
             phone.Do("tap About", "You clicked 0 times.");
             phone.Do("tap Click me", "You clicked 1 times");
             phone.Do("tap Click me", "You clicked 2 times");
@@ -61,7 +60,7 @@ namespace CurtainController.Tests
         public void MyAccountLoggedOutOffersLogInAndRefusesProfiles()
         {
             using var phone = StubRun.Phone();
-            phone.WaitFor(Home);
+            phone.WaitFor(StubRun.Home);
             phone.Do("tap My Account", "You're not log in");
             phone.Do("tap Log In", "== Log In ==");
             phone.Do("tap Cancel", "== My Account ==");
@@ -90,7 +89,7 @@ namespace CurtainController.Tests
             }
             using (var phone = StubRun.Phone(dataHome))
             {
-                phone.WaitFor(Home);
+                phone.WaitFor(StubRun.Home);
                 phone.Do("tap My Account", "You're not log in");
                 phone.Do("tap " + button, "ALERT Warnning");
                 foreach (string answer in answers)
@@ -118,7 +117,7 @@ namespace CurtainController.Tests
         public void ScheduleNeedsAControlGroup()
         {
             using var phone = StubRun.Phone();
-            phone.WaitFor(Home);
+            phone.WaitFor(StubRun.Home);
             phone.Do("tap Schedule", "== Schedule ==");
             phone.Do("tap Add", "ALERT Error: Not have any control group");
         }

@@ -6,29 +6,15 @@ namespace CurtainController.Tests
     /// <summary>Finding, adding, editing, watching and driving controllers on the LAN stand-in.</summary>
     public class DeviceTests
     {
-        const string Home = "== Curtain Controller ==";
         const string OwnIp = "192.168.10.13", OwnUuid = "5d6e7f13-1a2b-4c3d-8e13-f0a1b2c3d413";
 
-        /// <summary>A phone whose database holds the given controllers, on Device Manager once they show.</summary>
-        static StubRun PhoneWith(string shows, params WifiDeviceDB[] devices)
-        {
-            string dataHome = StubRun.NewDataHome();
-            using (var db = StubRun.Seed(dataHome))
-                db.InsertAll(devices);
-            var phone = StubRun.Phone(dataHome);
-            phone.WaitFor(Home);
-            phone.Do("tap Device Manager", shows, 30);
-            return phone;
-        }
-
-        static WifiDeviceDB Own(string ip = OwnIp) => new WifiDeviceDB { Name = "Controller#1", Serial = "4O2I1921681013", IpAddr = ip, Type = "EMT_Curtain_4O2I", UUID = OwnUuid };
 
         [Fact]
         public void AddFindsTheHomeControllersAndStoresTheChosenOne()
         {
             using (var phone = StubRun.Phone())
             {
-                phone.WaitFor(Home);
+                phone.WaitFor(StubRun.Home);
                 phone.Do("tap Device Manager", "== Device Manager ==");
                 phone.Do("tap Add", "Scanning device ...");
                 phone.WaitFor("Select device to add\n - 4O2I000000", 30);
@@ -42,7 +28,7 @@ namespace CurtainController.Tests
             }
             using (var alone = StubRun.Phone(network: StubRun.EmptyWifi))
             {
-                alone.WaitFor(Home);
+                alone.WaitFor(StubRun.Home);
                 alone.Do("tap Device Manager", "== Device Manager ==");
                 alone.Do("tap Add", "Not found any device", 30);
             }
@@ -54,12 +40,12 @@ namespace CurtainController.Tests
             string dataHome = StubRun.NewDataHome();
             using (var db = StubRun.Seed(dataHome))
             {
-                db.Insert(new WifiDeviceDB { Name = "Controller#1", Serial = "4O2I00000011", IpAddr = "192.168.10.11", Type = "EMT_Curtain_4O2I", UUID = "3f2a1c11-0b7e-4d2a-9c11-a0b1c2d3e411" });
-                db.Insert(new WifiDeviceDB { Name = "Controller#2", Serial = "4O2I00000016", IpAddr = "192.168.10.16", Type = "EMT_Curtain_4O2I", UUID = "00000016-0000-4000-8000-000000000016" });
+                db.Insert(StubRun.Device("192.168.10.11", "3f2a1c11-0b7e-4d2a-9c11-a0b1c2d3e411"));
+                db.Insert(StubRun.Device("192.168.10.16", "00000016-0000-4000-8000-000000000016", "Controller#2"));
                 db.Insert(new DevInGroupDB { GroupID = 1, DevID = 1, DevPort = 0x101 });
             }
             using var phone = StubRun.Phone(dataHome);
-            phone.WaitFor(Home);
+            phone.WaitFor(StubRun.Home);
             phone.Do("tap Device Manager", "Controller#1");
             phone.Do("select Controller#1", "[Save]  [Delete]  [Cancel]");
             phone.Do("type Name Living room curtain left", "<Name: Living room curtain left>");
@@ -84,7 +70,7 @@ namespace CurtainController.Tests
         public void PollingFindsControllersByUuidAndFollowsTheirState()
         {
             using var curtain = StubRun.Curtain(OwnIp, OwnUuid);
-            using var phone = PhoneWith(" - Controller#1  " + OwnIp + "  [Control*]", Own("192.168.10.14"));
+            using var phone = StubRun.WithDevices(" - Controller#1  " + OwnIp + "  [Control*]", false, StubRun.Device("192.168.10.14", OwnUuid));
             curtain.Stop();
             phone.WaitFor("[Offline]", 40);
             using var back = StubRun.Curtain(OwnIp, OwnUuid);
@@ -95,7 +81,7 @@ namespace CurtainController.Tests
         public void ControlMovesTheChosenChannelsAndReportsFailures()
         {
             using var curtain = StubRun.Curtain(OwnIp, OwnUuid, "--fw", "1.23", "--wifi", "2.05");
-            using var phone = PhoneWith("[Control*]", Own());
+            using var phone = StubRun.WithDevices("[Control*]", false, StubRun.Device(OwnIp, OwnUuid));
             phone.Do("tap Control", "[1*]  [2]  [3]  [4]  [All]");
             phone.Do("tap 2", "[2*]");
             curtain.Send("");

@@ -5,7 +5,6 @@ namespace CurtainController.Tests
     /// <summary>Control groups of ports on several controllers, their commands and their schedules.</summary>
     public class GroupTests
     {
-        const string Home = "== Curtain Controller ==";
         const string Uuid1 = "8a9b0c15-3d4e-4f5a-8b15-c1d2e3f4a515", Uuid2 = "9b0c1d16-4e5f-4a6b-9c16-d2e3f4a5b616";
 
         /// <summary>A phone with both controllers and, unless empty, a group Living of ports 1 and 3 of the first and 2 of the second.</summary>
@@ -14,8 +13,8 @@ namespace CurtainController.Tests
             string dataHome = StubRun.NewDataHome();
             using (var db = StubRun.Seed(dataHome))
             {
-                db.Insert(new WifiDeviceDB { Name = "Controller#1", Serial = "4O2I1921681015", IpAddr = "192.168.10.15", Type = "EMT_Curtain_4O2I", UUID = Uuid1 });
-                db.Insert(new WifiDeviceDB { Name = "Controller#2", Serial = "4O2I1921681016", IpAddr = "192.168.10.16", Type = "EMT_Curtain_4O2I", UUID = Uuid2 });
+                db.Insert(StubRun.Device("192.168.10.15", Uuid1));
+                db.Insert(StubRun.Device("192.168.10.16", Uuid2, "Controller#2"));
                 if (group)
                 {
                     db.Insert(new ControlGroupDB { Name = "Living", Position = 1 });
@@ -23,12 +22,12 @@ namespace CurtainController.Tests
                 }
             }
             var phone = StubRun.Phone(dataHome);
-            phone.WaitFor(Home);
+            phone.WaitFor(StubRun.Home);
             if (group)
             {
                 // Polling finds both controllers again before their group is driven.
                 phone.Do("tap Device Manager", "192.168.10.15  [Control*]\n - Controller#2  192.168.10.16  [Control*]", 30);
-                phone.Do("back", Home);
+                phone.Do("back", StubRun.Home);
             }
             phone.Do("tap " + page, "== " + page + " ==");
             return phone;

@@ -9,7 +9,6 @@ namespace CurtainController.Tests
     /// <summary>Accounts, profiles and firmware through the portal stand-in.</summary>
     public class PortalTests
     {
-        const string Home = "== Curtain Controller ==";
         static readonly HttpClient Portal = new HttpClient { BaseAddress = new Uri("http://www.device-portal.example/app/") };
 
         static string Get(string path) => Portal.GetStringAsync(path).Result;
@@ -24,7 +23,7 @@ namespace CurtainController.Tests
             using (var db = StubRun.Seed(dataHome))
                 db.InsertOrReplace(new AccountDB { ID = 0, Name = name, Password = "pw1", Profile = "" });
             var phone = StubRun.Phone(dataHome);
-            phone.WaitFor(Home);
+            phone.WaitFor(StubRun.Home);
             phone.Do("tap My Account", "Account Name : " + name);
             return phone;
         }
@@ -43,7 +42,7 @@ namespace CurtainController.Tests
             string name = NewName(), dataHome = StubRun.NewDataHome();
             using (var phone = StubRun.Phone(dataHome))
             {
-                phone.WaitFor(Home);
+                phone.WaitFor(StubRun.Home);
                 phone.Do("tap My Account", "You're not log in");
                 LogIn(phone, "Create New", name, "pw1", "ALERT Success: Welcome " + name);
                 phone.Do("answer ok", "Account Name : " + name);
@@ -70,7 +69,7 @@ namespace CurtainController.Tests
             }
             using (var again = StubRun.Phone(dataHome))
             {
-                again.WaitFor(Home);
+                again.WaitFor(StubRun.Home);
                 again.Do("menu", "== Menu ==\n" + name + "\n");
             }
         }
@@ -125,30 +124,17 @@ namespace CurtainController.Tests
                 Assert.True(phone.Exited());
             }
             using var next = StubRun.Phone(dataHome);
-            next.WaitFor(Home);
+            next.WaitFor(StubRun.Home);
             next.Do("tap Device Manager", " - Bedroom  192.168.10.11");
-            next.Do("back", Home);
+            next.Do("back", StubRun.Home);
             next.Do("tap My Curtain", " - Night  [Up]");
-        }
-
-        static StubRun Settings(StubRun curtain)
-        {
-            string dataHome = StubRun.NewDataHome();
-            using (var db = StubRun.Seed(dataHome))
-                db.Insert(new WifiDeviceDB { Name = "Controller#1", Serial = "4O2I1921681013", IpAddr = "192.168.10.13", Type = "EMT_Curtain_4O2I", UUID = "5d6e7f13-1a2b-4c3d-8e13-f0a1b2c3d413" });
-            var phone = StubRun.Phone(dataHome);
-            phone.WaitFor(Home);
-            phone.Do("tap Device Manager", "[Control*]", 30);
-            phone.Do("tap Control", "[Exit]");
-            phone.Do("tap Config", "Firmware Version : ");
-            return phone;
         }
 
         [Fact]
         public void FirmwareUpdatesWhenThePortalHasNewer()
         {
             using (var curtain = StubRun.Curtain("192.168.10.13", "5d6e7f13-1a2b-4c3d-8e13-f0a1b2c3d413"))
-            using (var phone = Settings(curtain))
+            using (var phone = StubRun.AtSettings("192.168.10.13", "5d6e7f13-1a2b-4c3d-8e13-f0a1b2c3d413"))
             {
                 phone.Do("tap Update", "ALERT Info: Firmware version 1.1 available to update", 30);
                 phone.Do("answer Update", "ALERT Confirm: Please confirm to update firmware", 30);
@@ -165,7 +151,7 @@ namespace CurtainController.Tests
                 phone.Do("tap Config", "Firmware Version : 1.01\nWIFI Version : 1.01", 30);
             }
             using (var current = StubRun.Curtain("192.168.10.13", "5d6e7f13-1a2b-4c3d-8e13-f0a1b2c3d413", "--fw", "1.01", "--wifi", "1.01"))
-            using (var phone = Settings(current))
+            using (var phone = StubRun.AtSettings("192.168.10.13", "5d6e7f13-1a2b-4c3d-8e13-f0a1b2c3d413"))
                 phone.Do("tap Update", "ALERT Success: You're currently update firmware version", 30);
         }
     }

@@ -17,6 +17,7 @@ namespace CurtainController.Tests
     /// </summary>
     public sealed class StubRun : IDisposable
     {
+        public const string Home = "== Curtain Controller ==";
         public static readonly string Root = FindRoot();
         readonly Process process;
         readonly StringBuilder output = new StringBuilder();
@@ -63,12 +64,37 @@ namespace CurtainController.Tests
                 : new StubRun(dataHome, "unshare", "-n", "sh", "-c", network + run);
         }
 
+        /// <summary>A stored controller of the type the app drives, its serial made from its address.</summary>
+        public static WifiDeviceDB Device(string ip, string uuid, string name = "Controller#1") =>
+            new WifiDeviceDB { Name = name, Serial = "4O2I" + ip.Replace(".", ""), IpAddr = ip, Type = "EMT_Curtain_4O2I", UUID = uuid };
+
+        /// <summary>A phone whose database holds the given controllers, on Device Manager once it shows the text.</summary>
+        public static StubRun WithDevices(string shows, bool ios, params WifiDeviceDB[] devices)
+        {
+            string dataHome = NewDataHome();
+            using (var db = Seed(dataHome))
+                db.InsertAll(devices);
+            var phone = Phone(dataHome, ios);
+            phone.WaitFor(Home);
+            phone.Do("tap Device Manager", shows, 30);
+            return phone;
+        }
+
+        /// <summary>A phone on the settings page of its one controller, which answers at that address.</summary>
+        public static StubRun AtSettings(string ip, string uuid, bool ios = false)
+        {
+            var phone = WithDevices("[Control*]", ios, Device(ip, uuid));
+            phone.Do("tap Control", "[Exit]");
+            phone.Do("tap Config", "Firmware Version : ");
+            return phone;
+        }
+
         /// <summary>A network of the phone's own: a Wi-Fi link that is up, with nothing else on it.</summary>
         public const string EmptyWifi = "ip link set lo up; ip link add wlan0 type veth peer name ap0; ip link set ap0 up; ip link set wlan0 up; ip addr add 192.168.10.2/24 dev wlan0; ip route add 239.0.0.0/8 dev wlan0; ";
 
         public static StubRun Curtain(string ip, string uuid, params string[] more)
         {
-            var curtain = new StubRun(null, "dotnet", new[] { Dll("Curtain"), "--ip", ip, "--serial", "4O2I" + ip.Replace(".", ""), "--uuid", uuid }.Concat(more).ToArray());
+            var curtain = new StubRun(null, "dotnet", new[] { Dll("Curtain"), "--ip", ip, "--serial", Device(ip, uuid).Serial, "--uuid", uuid }.Concat(more).ToArray());
             curtain.WaitFor(" at " + ip);
             return curtain;
         }

@@ -5,27 +5,13 @@ namespace CurtainController.Tests
     /// <summary>The Wi-Fi jobs: moving a controller to another network, and direct control over its access point.</summary>
     public class WifiTests
     {
-        const string Home = "== Curtain Controller ==";
         const string OwnIp = "192.168.10.14", OwnUuid = "6e7f8a14-2b3c-4d4e-9f14-a1b2c3d4e514";
-
-        static StubRun ControllerSettings(StubRun curtain, bool ios)
-        {
-            string dataHome = StubRun.NewDataHome();
-            using (var db = StubRun.Seed(dataHome))
-                db.Insert(new WifiDeviceDB { Name = "Controller#1", Serial = "4O2I1921681014", IpAddr = OwnIp, Type = "EMT_Curtain_4O2I", UUID = OwnUuid });
-            var phone = StubRun.Phone(dataHome, ios);
-            phone.WaitFor(Home);
-            phone.Do("tap Device Manager", "[Control*]", 30);
-            phone.Do("tap Control", "[Exit]");
-            phone.Do("tap Config", "Firmware Version : 1.00");
-            return phone;
-        }
 
         [Fact]
         public void ConfigMovesAControllerToAnotherNetwork()
         {
             using var curtain = StubRun.Curtain(OwnIp, OwnUuid);
-            using (var phone = ControllerSettings(curtain, false))
+            using (var phone = StubRun.AtSettings(OwnIp, OwnUuid))
             {
                 phone.Do("tap Config", " - HomeNet");
                 Assert.DoesNotContain("JALNENOR", phone.Screen);
@@ -36,7 +22,7 @@ namespace CurtainController.Tests
                 phone.WaitFor("ALERT Info: Device will reboot now");
                 phone.Do("answer OK", " - Controller#1  " + OwnIp + "  [Offline]");
             }
-            using (var ios = ControllerSettings(curtain, true))
+            using (var ios = StubRun.AtSettings(OwnIp, OwnUuid, true))
                 ios.Do("tap Config", "<SSID: >");
         }
 
@@ -44,7 +30,7 @@ namespace CurtainController.Tests
         public void DirectControlDrivesTheAccessPointController()
         {
             using var phone = StubRun.Phone();
-            phone.WaitFor(Home);
+            phone.WaitFor(StubRun.Home);
             phone.Do("tap Direct Control", " - JALNENOR_Curtain_1");
             Assert.DoesNotContain("HomeNet", phone.Screen);
             phone.Do("select JALNENOR_Curtain_1", "* Wi-Fi joined JALNENOR_Curtain_1");
@@ -73,7 +59,7 @@ namespace CurtainController.Tests
         public void SleepClearsTheControllersNetworkOnceAndResumeTurnsWifiOn()
         {
             using var phone = StubRun.Phone();
-            phone.WaitFor(Home);
+            phone.WaitFor(StubRun.Home);
             phone.Do("tap Direct Control", " - JALNENOR_Curtain_1");
             phone.Do("select JALNENOR_Curtain_1", "Connected");
             phone.Do("sleep", "* Wi-Fi forgot the controllers' networks");
@@ -88,7 +74,7 @@ namespace CurtainController.Tests
         public void DirectControlWithoutTheAccessPointCannotConnect()
         {
             using var phone = StubRun.Phone(network: StubRun.EmptyWifi + "ip addr add 192.168.10.1/24 dev ap0; ");
-            phone.WaitFor(Home);
+            phone.WaitFor(StubRun.Home);
             phone.Do("tap Direct Control", " - JALNENOR_Curtain_1");
             phone.Do("select JALNENOR_Curtain_1", "!!!Can't connect to device!!!", 60);
         }
@@ -97,12 +83,12 @@ namespace CurtainController.Tests
         public void DirectControlOnIosAsksThenOpensTheControlPage()
         {
             using var phone = StubRun.Phone(ios: true);
-            phone.WaitFor(Home);
+            phone.WaitFor(StubRun.Home);
             phone.Do("tap Direct Control", "[Continue]  [Setting Page]");
             phone.Do("answer Continue", "Connected");
             phone.Do("back", "ALERT Info: Please disconnect");
             phone.Do("answer Cancel", "ALERT Info: Please disconnect");
-            phone.Do("answer ok", Home);
+            phone.Do("answer ok", StubRun.Home);
             phone.Do("tap Direct Control", "[Continue]  [Setting Page]");
             phone.Do("answer Setting Page", "* Wi-Fi settings screen opened");
             phone.WaitFor("Connected");
