@@ -49,10 +49,8 @@ namespace CurtainController.Tests
             StubRun.WaitForLog("curtain-ap", "network set HomeNet password pw2");
             phone.Do("tap Reboot", "ALERT Success: Device reboot");
             phone.Do("answer OK", "* Wi-Fi forgot the controllers' networks");
-            phone.WaitFor("== Direct Control ==");
-            phone.WaitFor("* Wi-Fi scan");
-            System.Threading.Thread.Sleep(1500);
-            Assert.Contains("(no rows)", phone.Screen);
+            // The scan has answered once the list is no longer busy: the rebooted network is left out.
+            phone.WaitFor("== Direct Control ==\n (no rows)\n[Scan]");
         }
 
         [Fact]
