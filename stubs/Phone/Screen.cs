@@ -143,7 +143,6 @@ namespace Phone
             {
                 case "tap": done = Tap(arg); break;
                 case "type":
-                    int cut = arg.LastIndexOf(' ');
                     Entry entry = null;
                     for (int i = arg.Length; i > 0 && entry == null; i = arg.LastIndexOf(' ', i - 1))
                         entry = Find<Entry>().FirstOrDefault(en => string.Equals(en.Placeholder, arg.Substring(0, i), StringComparison.OrdinalIgnoreCase));
