@@ -26,6 +26,9 @@ namespace CurtainController.Tests
             for (int i = 0; i < 50 && check.Table<WifiDeviceDB>().First().Online; i++)
                 Thread.Sleep(100);
             Assert.False(check.Table<WifiDeviceDB>().First().Online);
+            // A link that is up but not Wi-Fi.
+            using var wired = StubRun.Phone(network: "ip link add eth0 type veth peer name eth1; ip link set eth1 up; ip link set eth0 up; ");
+            wired.WaitFor("ALERT Info: Please enable wifi");
         }
 
         [Fact]
@@ -44,6 +47,8 @@ namespace CurtainController.Tests
                 phone.Do("select " + page, "== " + page + " ==");
             }
             phone.Do("back", StubRun.Home);
+            phone.Do("menu", "== Menu ==");
+            phone.Do("select Home", StubRun.Home);
         }
 
         [Fact]
