@@ -298,6 +298,7 @@ namespace CurtainController
         {
 
              ((AddDeviceViewModel)AddDevicePageViewModel).IsBusy = true;
+            FoundDev = 0;
 
             // Both scan commands send the same message. StopScanDevice sends an empty DeviceType
             // instead of this type.

@@ -194,6 +194,7 @@ namespace CurtainController
 						UpnpMsg.StatusChange statusChage = new UpnpMsg.StatusChange();
 						statusChage.ID = devDB.ID;
 						statusChage.Online = false;
+						await HelperDatabase.database.UpdateAsync(devDB);
 						MessagingCenter.Send(statusChage, UpnpMsg.UPNP_STAT);
 					}
 				}
@@ -274,41 +275,48 @@ namespace CurtainController
 				// Ignores devices whose address begins with octet 0.
 				if (int.Parse(uriLink.Substring(0,uriLink.IndexOf("."))) == 0)
 					return;		// filter error ip found.
-				SsdpDevice deviceInfo = e.DiscoveredDevice.GetDeviceInfo().Result;
-				// The serial may come back empty, so device info is fetched up to three more
-				// times.
-				for (int retryloop=0;retryloop<3;retryloop++)
+				try
 				{
-					if (deviceInfo.SerialNumber.Length > 0)
-						break;
-					deviceInfo = e.DiscoveredDevice.GetDeviceInfo().Result;
-				}
-				if (deviceInfo.SerialNumber.Length > 0)
-				{
-					var query = await HelperDatabase.database.QueryAsync<WifiDeviceDB>("SELECT * FROM [WifiDeviceDB] WHERE Serial=?", deviceInfo.SerialNumber);
-					// A device is stored and announced only if it is in neither the saved table
-					// nor the found-list, so repeat announcements are ignored.
-					if (query.Count == 0)
-					{	// Check this device from newly deviceadd list.
-						var query1 = await HelperDatabase.database.QueryAsync<WifiAddDeviceDB>("SELECT * FROM [WifiAddDeviceDB] WHERE Serial=?", deviceInfo.SerialNumber);
-						if (query1.Count == 0)
-						{
-							WifiAddDeviceDB devDB = new WifiAddDeviceDB();
-							devDB.Serial = deviceInfo.SerialNumber;
-							devDB.IpAddr = deviceInfo.PresentationUrl.ToString();
-							devDB.Type = deviceInfo.ModelName;
-							devDB.UUID = deviceInfo.Uuid;
-							await HelperDatabase.database.InsertAsync(devDB);
-
-							UpnpMsg.FoundDevice fndmgs = new UpnpMsg.FoundDevice();
-							fndmgs.DeviceSerial = deviceInfo.SerialNumber; ;
-							fndmgs.EndSearch = false;
-							MessagingCenter.Send(fndmgs, UpnpMsg.UPNP_RESP);
-
-							System.Diagnostics.Debug.WriteLine("SERIAL:" + deviceInfo.SerialNumber + " Type:" + deviceInfo.ModelName + "UDN"+deviceInfo.Uuid);
-						}
-
+					SsdpDevice deviceInfo = e.DiscoveredDevice.GetDeviceInfo().Result;
+					// The serial may come back empty, so device info is fetched up to three more
+					// times.
+					for (int retryloop=0;retryloop<3;retryloop++)
+					{
+						if (deviceInfo.SerialNumber.Length > 0)
+							break;
+						deviceInfo = e.DiscoveredDevice.GetDeviceInfo().Result;
 					}
+					if (deviceInfo.SerialNumber.Length > 0)
+					{
+						var query = await HelperDatabase.database.QueryAsync<WifiDeviceDB>("SELECT * FROM [WifiDeviceDB] WHERE Serial=?", deviceInfo.SerialNumber);
+						// A device is stored and announced only if it is in neither the saved table
+						// nor the found-list, so repeat announcements are ignored.
+						if (query.Count == 0)
+						{	// Check this device from newly deviceadd list.
+							var query1 = await HelperDatabase.database.QueryAsync<WifiAddDeviceDB>("SELECT * FROM [WifiAddDeviceDB] WHERE Serial=?", deviceInfo.SerialNumber);
+							if (query1.Count == 0)
+							{
+								WifiAddDeviceDB devDB = new WifiAddDeviceDB();
+								devDB.Serial = deviceInfo.SerialNumber;
+								devDB.IpAddr = deviceInfo.PresentationUrl.ToString();
+								devDB.Type = deviceInfo.ModelName;
+								devDB.UUID = deviceInfo.Uuid;
+								await HelperDatabase.database.InsertAsync(devDB);
+
+								UpnpMsg.FoundDevice fndmgs = new UpnpMsg.FoundDevice();
+								fndmgs.DeviceSerial = deviceInfo.SerialNumber; ;
+								fndmgs.EndSearch = false;
+								MessagingCenter.Send(fndmgs, UpnpMsg.UPNP_RESP);
+
+								System.Diagnostics.Debug.WriteLine("SERIAL:" + deviceInfo.SerialNumber + " Type:" + deviceInfo.ModelName + "UDN"+deviceInfo.Uuid);
+							}
+
+						}
+					}
+				}
+				catch (Exception ex)
+				{
+					// The device info request failed or timed out, so this device is skipped.
 				}
 			}
 		}
@@ -360,6 +368,7 @@ namespace CurtainController
                         if (CrossConnectivity.Current.IsConnected == false)
                         {	// not connected to wifi.
 							state = upnptaskState.sIdle;
+							Device.StartTimer(new TimeSpan(0, 0, 9), () => { state = upnptaskState.sInit; return false; });
 							break;
 						}
 						query1 = await HelperDatabase.database.QueryAsync<WifiDeviceDB>("SELECT * FROM [WifiDeviceDB]");
@@ -368,6 +377,7 @@ namespace CurtainController
 						if (query.Count == 0)
                         {
 							state = upnptaskState.sIdle;
+							Device.StartTimer(new TimeSpan(0, 0, 9), () => { state = upnptaskState.sInit; return false; });
 						}
 						break;
 					case upnptaskState.sPollChild:
@@ -462,8 +472,15 @@ namespace CurtainController
 						// answers.
 						deviceLocator.NotificationFilter = "urn:pelrovia-com:device:" + searchcmd;
 						deviceLocator.DeviceAvailable += upnpType_DeviceAvailable;
-						deviceLocator.StartListeningForNotifications();
-						var discoveredDevices = await deviceLocator.SearchAsync(deviceLocator.NotificationFilter, new TimeSpan(0, 0, 10));
+						try
+						{
+							deviceLocator.StartListeningForNotifications();
+							var discoveredDevices = await deviceLocator.SearchAsync(deviceLocator.NotificationFilter, new TimeSpan(0, 0, 10));
+						}
+						catch (Exception ex)
+						{
+							// A failed search ends like one that found nothing.
+						}
 
 						UpnpMsg.FoundDevice fndmgsc = new UpnpMsg.FoundDevice();
 						fndmgsc.DeviceSerial = "";

@@ -131,11 +131,23 @@ namespace CurtainController
 
             if (DevIP.Length == 0)
             {
-            var respCode = await CommandreqGetAsync("savecfg.cgi?ssid=" + Uri.EscapeDataString(SSIDentry.Text ?? "") + "&passwd=" + Uri.EscapeDataString(PASSWDentry.Text ?? ""), 10);
+                try
+                {
+                    var respCode = await CommandreqGetAsync("savecfg.cgi?ssid=" + Uri.EscapeDataString(SSIDentry.Text ?? "") + "&passwd=" + Uri.EscapeDataString(PASSWDentry.Text ?? ""), 10);
+                }
+                catch (Exception)
+                {
+                    await DisplayAlert("Error", "Can't send config to device", "OK");
+                    return;
+                }
             }
             else
             {
-                await CurtainsendCrypt(DevIP, Encoding.UTF8.GetBytes(SSIDentry.Text), Encoding.UTF8.GetBytes(PASSWDentry.Text), 10);
+                if (!await CurtainsendCrypt(DevIP, Encoding.UTF8.GetBytes(SSIDentry.Text), Encoding.UTF8.GetBytes(PASSWDentry.Text), 10))
+                {
+                    await DisplayAlert("Error", "Can't send config to device", "OK");
+                    return;
+                }
                 await DisplayAlert("Info", "Device will reboot now", "OK");
 
                 await HelperDatabase.database.QueryAsync<WifiDeviceDB>("UPDATE [WifiDeviceDB] SET Online='0', Status='0' WHERE IpAddr=?", DevIP);
@@ -167,7 +179,7 @@ namespace CurtainController
             return times.Length;
         }
 
-        internal static async Task CurtainsendCrypt(string devIP, byte[] ssid, byte[] passwd, int timeout)
+        internal static async Task<bool> CurtainsendCrypt(string devIP, byte[] ssid, byte[] passwd, int timeout)
         {
             CurtainConnect curtainConn = new CurtainConnect();
 
@@ -198,10 +210,10 @@ namespace CurtainController
                 var respCode = await curtainConn.SendCryptReq(devIP, data, data.Length, 5);
                 if ((respCode > 0) && (String.Compare(curtainConn.RxData, 0, "ACK", 0, 3) == 0))
                 {
-                    break;
+                    return true;
                 }
             }
-
+            return false;
         }
 
 

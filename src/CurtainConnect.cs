@@ -84,7 +84,7 @@ namespace CurtainController
                 // cancel previous task first
                 cts.Cancel();
                 await Task.Delay(100);
-                cts.Dispose();
+                cts?.Dispose();
             }
 
             cts = new CancellationTokenSource();
@@ -163,7 +163,7 @@ namespace CurtainController
                 // cancel previous task first
                 cts.Cancel();
                 await Task.Delay(100);
-                cts.Dispose();
+                cts?.Dispose();
             }
 
             cts = new CancellationTokenSource();
@@ -211,7 +211,7 @@ namespace CurtainController
                 // cancel previous task first
                 cts.Cancel();
                 await Task.Delay(100);
-                cts.Dispose();
+                cts?.Dispose();
             }
 
             cts = new CancellationTokenSource();

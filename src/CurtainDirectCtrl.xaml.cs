@@ -14,8 +14,8 @@ namespace CurtainController
     {
         /// <summary>
         /// Both properties write static fields, so every new CurtainStat shares one state. Setting
-        /// Stat or Chan on a throwaway instance changes what all handlers see, and the values carry
-        /// over to later pages.
+        /// Stat or Chan on a throwaway instance changes what all handlers see. Chan carries over to
+        /// later pages; each new page clears Stat.
         /// </summary>
         public class CurtainStat{
             /// <summary>
@@ -56,6 +56,7 @@ namespace CurtainController
             SSIDname = DevName;
 
             CurtainStat stat = new CurtainStat();
+            stat.Stat = false;
             // Highlights whichever channel the shared static state already holds, so a reopened
             // page shows the last choice.
             ChgSelectedButton(stat);

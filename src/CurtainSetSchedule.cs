@@ -91,6 +91,7 @@ namespace CurtainController
                                     data[cnt++] = (byte)(c_now.Minute);
                                     data[cnt++] = (byte)(c_now.Second);
                                 }
+                                if (cnt + 5 > data.Length) Array.Resize(ref data, cnt + 5);
                                 data[cnt++] = (byte)'Z'; // 'Z'
                                 data[cnt++] = (byte)(item.Time >> 8);
                                 data[cnt++] = (byte)item.Time;
@@ -185,7 +186,7 @@ namespace CurtainController
                 {
                     if (String.Compare(HttpUtil.RxData, 0, "ACK", 0, 3) == 0)
                     {
-                        FlagRes &= ~((UInt32)1 << taskno);
+                        if (taskno < 32) FlagRes &= ~((UInt32)1 << taskno);
                         break;
                     }
                 }

@@ -292,7 +292,7 @@ namespace CurtainController
                             {
                                 IsDownload = true;
                                 ServerConnect cli = new ServerConnect();
-                                int result = await cli.SendReq("manageProfile.php?op=2&n=" + profile.Name + "&id=" + App.netvar.SessionID, 15);
+                                int result = await cli.SendReq("manageProfile.php?op=2&n=" + Uri.EscapeDataString(profile.Name ?? "") + "&id=" + App.netvar.SessionID, 15);
                                 // Counts as failure if nothing came back or the reply does not
                                 // start with "ACK". The list is reloaded either way so it matches
                                 // the server.

@@ -106,7 +106,7 @@ namespace CurtainController
             if (HelperDatabase.database.QueryAsync<WifiDeviceDB>("SELECT * FROM [WifiDeviceDB] WHERE Serial=?", DeviceDB.Serial).Result.Count != 0)
             {
                 await HelperDatabase.database.QueryAsync<DevInGroupDB>("DELETE FROM [DevInGroupDB] WHERE DevID = ?", DeviceDB.ID.ToString());
-                await HelperDatabase.database.QueryAsync<WifiDeviceDB>("DELETE FROM [WifiDeviceDB] WHERE Name = ?", DeviceDB.Name);
+                await HelperDatabase.database.QueryAsync<WifiDeviceDB>("DELETE FROM [WifiDeviceDB] WHERE ID = ?", DeviceDB.ID);
             }
 
             await Navigation.PopAsync();

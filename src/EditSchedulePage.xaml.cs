@@ -58,7 +58,7 @@ namespace CurtainController
                     itemGroupName.Add(tmp);
                 }
 
-                GroupID = parentPage.scheduleID;
+                GroupID = -1;
                 if (parentPage.scheduleID >= 0)
                 {
                     TitleName = "Edit schedule";

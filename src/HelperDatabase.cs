@@ -22,6 +22,7 @@ namespace CurtainController
 
         public int ReplaceDB(string dbPath)
         {
+            database.CloseAsync().Wait();
             database = new SQLiteAsyncConnection(dbPath);
             database.CreateTableAsync<WifiDeviceDB>().Wait();
             database.CreateTableAsync<WifiAddDeviceDB>().Wait();

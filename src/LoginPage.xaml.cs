@@ -22,7 +22,7 @@ namespace CurtainController
             if (string.Compare(myAccount.Profile, 0, "Log In", 0, 6) == 0)//the old account
             {
                 //login
-                ret = await conn.SendReq("login.php?n=" + myAccount.Name + "&p=" + myAccount.Password, 15);
+                ret = await conn.SendReq("login.php?n=" + Uri.EscapeDataString(myAccount.Name ?? "") + "&p=" + Uri.EscapeDataString(myAccount.Password ?? ""), 15);
 
                 if (ret > 0)//has response
                 {
@@ -44,7 +44,7 @@ namespace CurtainController
             else//create new account
             {
                 //create user
-                ret = await conn.SendReq("manageUser.php?op=i&n=" + myAccount.Name + "&p=" + myAccount.Password, 15);
+                ret = await conn.SendReq("manageUser.php?op=i&n=" + Uri.EscapeDataString(myAccount.Name ?? "") + "&p=" + Uri.EscapeDataString(myAccount.Password ?? ""), 15);
 
                 if (ret > 0)
                 {
@@ -57,7 +57,7 @@ namespace CurtainController
                         myAccount.Profile = "Log In";
 
                         ServerConnect conn1 = new ServerConnect();
-                        ret = await conn1.SendReq("login.php?n=" + myAccount.Name + "&p=" + myAccount.Password, 15);
+                        ret = await conn1.SendReq("login.php?n=" + Uri.EscapeDataString(myAccount.Name ?? "") + "&p=" + Uri.EscapeDataString(myAccount.Password ?? ""), 15);
                         if (ret > 0)
                         {
                             if (string.Compare(conn1.RxData, 0, "NACK", 0, 3) == 0)
@@ -69,6 +69,8 @@ namespace CurtainController
                                 App.netvar.SessionID = conn1.RxData;
                             }
                         }
+                        if (ret <= 0)
+                            await DisplayAlert("Error", "Log in fail", "ok");
                         conn1 = null;
                     }
                     else

@@ -17,7 +17,7 @@ namespace CurtainController
             {
                 cts.Cancel();
                 await Task.Delay(100);
-                cts.Dispose();
+                cts?.Dispose();
             }
 
             cts = new CancellationTokenSource();
@@ -50,7 +50,7 @@ namespace CurtainController
             {
                 cts.Cancel();
                 await Task.Delay(100);
-                cts.Dispose();
+                cts?.Dispose();
             }
 
             cts = new CancellationTokenSource();
@@ -58,7 +58,7 @@ namespace CurtainController
             client.Timeout = new TimeSpan(0, 0, timeout);
             try
             {
-                var response = await client.GetAsync("http://www.device-portal.example/app/" + path);
+                var response = await client.GetAsync("http://www.device-portal.example/app/" + path, cts.Token);
                 cts.Token.ThrowIfCancellationRequested();
                 if (response.IsSuccessStatusCode)
                 {
@@ -142,7 +142,7 @@ namespace CurtainController
             {
                 cts.Cancel();
                 await Task.Delay(100);
-                cts.Dispose();
+                cts?.Dispose();
             }
                 
             cts = new CancellationTokenSource();
@@ -150,7 +150,7 @@ namespace CurtainController
             client.Timeout = new TimeSpan(0, 0, timeout);
             try
             {
-                var response = await client.GetAsync("http://www.device-portal.example/app/" + path);
+                var response = await client.GetAsync("http://www.device-portal.example/app/" + path, cts.Token);
                 cts.Token.ThrowIfCancellationRequested();
                 if (response.IsSuccessStatusCode)
                 {

@@ -1,3 +1,4 @@
+using System.Linq;
 using Xunit;
 
 namespace CurtainController.Tests
@@ -8,7 +9,7 @@ namespace CurtainController.Tests
         const string Uuid1 = "8a9b0c15-3d4e-4f5a-8b15-c1d2e3f4a515", Uuid2 = "9b0c1d16-4e5f-4a6b-9c16-d2e3f4a5b616";
 
         /// <summary>A phone with both controllers and, unless empty, a group Living of ports 1 and 3 of the first and 2 of the second.</summary>
-        static StubRun Phone(bool group, string page)
+        static StubRun Phone(bool group, string page, params ScheduleDB[] schedules)
         {
             string dataHome = StubRun.NewDataHome();
             using (var db = StubRun.Seed(dataHome))
@@ -18,6 +19,7 @@ namespace CurtainController.Tests
                 if (group)
                 {
                     db.Insert(new ControlGroupDB { Name = "Living", Position = 1 });
+                    db.InsertAll(schedules);
                     db.InsertAll(new[] { new DevInGroupDB { GroupID = 1, DevID = 1, DevPort = 0x101 }, new DevInGroupDB { GroupID = 1, DevID = 1, DevPort = 0x103 }, new DevInGroupDB { GroupID = 1, DevID = 2, DevPort = 0x202 } });
                 }
             }
@@ -123,6 +125,27 @@ namespace CurtainController.Tests
             curtain1.WaitFor("; 07:30 close days 0xA2 ports 0x05");
             phone.WaitFor("ALERT Error: Can't send config to device :  / Controller#2 /", 40);
             curtain1.Stop();
+        }
+
+        [Fact]
+        public void ManySchedulesAllReachTheControllerAndOneOfADeletedGroupAsksForAGroup()
+        {
+            using var curtain1 = StubRun.Curtain("192.168.10.15", Uuid1);
+            using var curtain2 = StubRun.Curtain("192.168.10.16", Uuid2);
+            using var phone = Phone(true, "Schedule", Enumerable.Range(0, 26).Select(i =>
+                new ScheduleDB { GroupID = 1, Time = 0x0600 | i / 10 << 4 | i % 10, Enable = true, Sync = true, Mon = true }).ToArray());
+            phone.WaitFor(" - Living  06:25");
+            phone.Send("toggle 1");
+            string stored = curtain1.WaitFor("06:25 open days 0x20 ports 0x05");
+            Assert.Equal(25, stored.Substring(stored.LastIndexOf("schedule stored")).Split(';').Length - 1);
+            phone.Do("back", StubRun.Home);
+            phone.Do("tap My Curtain", " - Living  [Up]");
+            phone.Do("select Living", "[Save]  [Delete]");
+            phone.Do("tap Delete", " (no rows)");
+            phone.Do("back", StubRun.Home);
+            phone.Do("tap Schedule", " - 06:25");
+            phone.Do("select 06:25", "== Edit schedule ==");
+            phone.Do("tap Save", "ALERT Error: Please select Control Group");
         }
     }
 }

@@ -65,6 +65,10 @@ namespace CurtainController.Tests
                 phone.Do("tap Log Out", "You're not log in");
                 LogIn(phone, "Create New", name, "pw3", "ALERT Error: Create user fail, please try to change user name.");
                 phone.Do("answer ok", "You're not log in");
+                LogIn(phone, "Create New", name + "b", "a+b&c", "ALERT Success: Welcome " + name + "b");
+                phone.Do("answer ok", "Account Name : " + name + "b");
+                Assert.NotEqual("NACK", Get("login.php?n=" + name + "b&p=" + Uri.EscapeDataString("a+b&c")));
+                phone.Do("tap Log Out", "You're not log in");
                 LogIn(phone, "Log In", name, "pw2", "Account Name : " + name);
             }
             using (var again = StubRun.Phone(dataHome))

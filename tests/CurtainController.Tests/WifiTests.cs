@@ -23,7 +23,13 @@ namespace CurtainController.Tests
                 phone.Do("answer OK", " - Controller#1  " + OwnIp + "  [Offline]");
             }
             using (var ios = StubRun.AtSettings(OwnIp, OwnUuid, true))
+            {
                 ios.Do("tap Config", "<SSID: >");
+                ios.Do("type SSID HomeNet", "<SSID: HomeNet>");
+                ios.Do("type Password secret2", "<Password: secret2>");
+                curtain.Stop();
+                ios.Do("tap Save", "ALERT Error: Can't send config to device", 40);
+            }
         }
 
         [Fact]
@@ -71,10 +77,26 @@ namespace CurtainController.Tests
         [Fact]
         public void DirectControlWithoutTheAccessPointCannotConnect()
         {
-            using var phone = StubRun.Phone(network: StubRun.EmptyWifi + "ip addr add 192.168.10.1/24 dev ap0; ");
+            // The phone's own access-point controller, until the test ends it.
+            const string Uuid = "2c3d4e01-5f60-4a71-8b01-d3e4f5a60701";
+            using var phone = StubRun.Phone(network: StubRun.EmptyWifi + "ip addr add 192.168.10.1/24 dev ap0; dotnet " + StubRun.Dll("Curtain") +
+                " --ip 192.168.10.1 --serial 4O2I00000001 --uuid " + Uuid + " --ap >/dev/null 2>&1 & ");
             phone.WaitFor(StubRun.Home);
             phone.Do("tap Direct Control", " - JALNENOR_Curtain_1");
-            phone.Do("select JALNENOR_Curtain_1", "!!!Can't connect to device!!!", 60);
+            phone.Do("select JALNENOR_Curtain_1", "Connected", 30);
+            phone.Do("tap Config", " - HomeNet");
+            phone.Do("select HomeNet", "<SSID: HomeNet (locked)>");
+            phone.Do("type Password pw2", "<Password: pw2>");
+            System.Diagnostics.Process.Start("pkill", "-KILL -f " + Uuid).WaitForExit();
+            phone.Do("tap Save", "ALERT Error: Can't send config to device");
+            phone.Do("answer OK", "> answer OK");
+            phone.Do("tap Cancel", " - HomeNet");
+            phone.Do("back", "[Exit]");
+            phone.Do("tap Exit", " - JALNENOR_Curtain_1");
+            phone.Do("select JALNENOR_Curtain_1", "WIFI established ...");
+            phone.Send("tap Top");
+            phone.WaitFor("!!!Can't connect to device!!!", 60);
+            Assert.DoesNotContain("Send command fail", phone.Output);
         }
 
         [Fact]
