@@ -20,6 +20,7 @@ namespace CurtainController
       public ObservableCollection<ItemSSID> itemSSID { get; }
       public ICommand OnScanWifiCommand { get; }
       private bool busy;
+      private int scans;
       private string wifiSSID = "";
       public class ItemSSID
       {
@@ -86,16 +87,19 @@ namespace CurtainController
         itemSSID.Clear();
         DependencyService.Get<IWifiScan>().ScanWifiNetworks();
         IsBusy = true;
-        // Both timers are one-shot because they return false. After 10 seconds with no result the
-        // scan is retried once, and after 20 seconds the busy state ends regardless.
+        int scan = ++scans;
+        // Both timers are one-shot because they return false, and act only while their scan is
+        // the newest. After 10 seconds with no result the scan is retried once, and after 20
+        // seconds the busy state ends regardless.
         Device.StartTimer(TimeSpan.FromSeconds(20), () =>
         {
-          IsBusy = false;
+          if (scan == scans)
+            IsBusy = false;
           return false;
         });
         Device.StartTimer(TimeSpan.FromSeconds(10), () =>
         {
-          if (IsBusy)
+          if (IsBusy && scan == scans)
             DependencyService.Get<IWifiScan>().ScanWifiNetworks();
           return false;
         });

@@ -146,8 +146,9 @@ namespace CurtainController
             public async void RefreshPage()
             {
                 // The list is rebuilt from the database every time, so local row state is
-                // discarded.
-                itemScheduleData.Clear();
+                // discarded. The rows are swapped in at the end, so overlapping reloads don't
+                // add them twice.
+                var rows = new List<ItemSchedule>();
                 var ScheduleList = await HelperDatabase.database.QueryAsync<ScheduleDB>("SELECT * FROM [ScheduleDB]");
 
                 foreach (ScheduleDB item in ScheduleList)
@@ -185,8 +186,11 @@ namespace CurtainController
                         nItem.Action = "Open";
                     else 
                         nItem.Action = "Close";
-                    itemScheduleData.Add(nItem);
+                    rows.Add(nItem);
                 }
+                itemScheduleData.Clear();
+                foreach (ItemSchedule row in rows)
+                    itemScheduleData.Add(row);
 
                 ScheduleList = null;
                 await Task.Delay(500);
