@@ -18,18 +18,6 @@ using Rssdp.Infrastructure;
 
 namespace CurtainController
 {
-    public partial class MasterMenu : MasterDetailPage
-    {
-        public MasterMenu()
-        {
-            InitializeComponent();
-
-            // The menu and the home detail come from MasterMenu.xaml; NavPage is the detail's stack.
-            MasterPage.ListView.ItemSelected += ListView_ItemSelected;
-            NavPage = (NavigationPage)Detail;
-        }
-    }
-
     public partial class App : Application
     {
 		String dbPath;

@@ -12,6 +12,15 @@ namespace CurtainController
     {
         public static NavigationPage NavPage;
 
+        public MasterMenu()
+        {
+            InitializeComponent();
+
+            // The menu and the home detail come from MasterMenu.xaml; NavPage is the detail's stack.
+            MasterPage.ListView.ItemSelected += ListView_ItemSelected;
+            NavPage = (NavigationPage)Detail;
+        }
+
         void ListView_ItemSelected(object sender, SelectedItemChangedEventArgs e)
         {
             var item = e.SelectedItem as MasterMenuMenuItem;
