@@ -21,7 +21,7 @@ namespace CurtainController
         /// Static, so all AddDevicePage instances share one view model, and constructing another
         /// page replaces it for every instance.
         /// </summary>
-        static object AddDevicePageViewModel =null;
+        static AddDeviceViewModel AddDevicePageViewModel =null;
         
         public AddDevicePage()
         {
@@ -115,7 +115,7 @@ namespace CurtainController
                 }
 			});
 
-            ((AddDeviceViewModel)AddDevicePageViewModel).itemDeviceName.Clear();
+            AddDevicePageViewModel.itemDeviceName.Clear();
 			StartScanDevice();
 
             // One-shot timer, since the callback returns false. After 15 s, if the search is still
@@ -162,7 +162,7 @@ namespace CurtainController
 			{
                 // Empty serials are ignored and do not count as found.
                 if (value.Length == 0 ) return;
-                ((AddDeviceViewModel)AddDevicePageViewModel).itemDeviceName.Add(new AddDeviceViewModel.ItemDeviceName()
+                AddDevicePageViewModel.itemDeviceName.Add(new AddDeviceViewModel.ItemDeviceName()
 				{
 					DeviceName = value
 				});
@@ -177,7 +177,7 @@ namespace CurtainController
 			set
 			{
                 endsearch = value;
-				((AddDeviceViewModel)AddDevicePageViewModel).IsBusy = !value;
+				AddDevicePageViewModel.IsBusy = !value;
 
                 // The text depends on FoundDev, so a device must be added before the search state
                 // changes to get "Select device to add".
@@ -185,18 +185,18 @@ namespace CurtainController
                 {
                     if (FoundDev == 0)
                     {
-                        ((AddDeviceViewModel)AddDevicePageViewModel).Progress = "Not found any device";
+                        AddDevicePageViewModel.Progress = "Not found any device";
                     }
                 }
                 else
                 {
                     if (FoundDev == 0)
                     {
-                        ((AddDeviceViewModel)AddDevicePageViewModel).Progress = "Scanning device ...";
+                        AddDevicePageViewModel.Progress = "Scanning device ...";
                     }
                     else
                     {
-                        ((AddDeviceViewModel)AddDevicePageViewModel).Progress = "Select device to add";
+                        AddDevicePageViewModel.Progress = "Select device to add";
                     }
 
                 }
@@ -215,9 +215,9 @@ namespace CurtainController
                 if (failsearch)
                 {
 
-                    ((AddDeviceViewModel)AddDevicePageViewModel).Progress = "Error:Please check wifi connection!!!";
+                    AddDevicePageViewModel.Progress = "Error:Please check wifi connection!!!";
 
-                    ((AddDeviceViewModel)AddDevicePageViewModel).IsBusy = false;
+                    AddDevicePageViewModel.IsBusy = false;
                     // Sets the field directly rather than EndSearchResp, so the error text is not
                     // overwritten.
                     endsearch = true;
@@ -297,7 +297,7 @@ namespace CurtainController
         private void StartScanDevice()
         {
 
-             ((AddDeviceViewModel)AddDevicePageViewModel).IsBusy = true;
+             AddDevicePageViewModel.IsBusy = true;
             FoundDev = 0;
 
             // Both scan commands send the same message. StopScanDevice sends an empty DeviceType

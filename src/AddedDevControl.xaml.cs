@@ -95,7 +95,7 @@ namespace CurtainController
             }
         };
 
-        static object AddedDevControlView;
+        static AddedDevControlViewModel AddedDevControlView;
         string devIP;
 
         public AddedDevControl(WifiDeviceData devDB)
@@ -104,7 +104,7 @@ namespace CurtainController
 
             AddedDevControlView = new AddedDevControlViewModel();
             BindingContext = AddedDevControlView;
-            (AddedDevControlView as AddedDevControlViewModel).DevName = devDB.Name;
+            AddedDevControlView.DevName = devDB.Name;
            
             devIP = devDB.IpAddr;
             CurtainStat changeData = new CurtainStat();
@@ -129,7 +129,7 @@ namespace CurtainController
             DependencyService.Get<IWifiConnect>().UnRegistMsg();
             //跳转到设备配置界面
             
-            var _DevName = (AddedDevControlView as AddedDevControlViewModel).DevName;
+            var _DevName = AddedDevControlView.DevName;
             // Goes through MasterMenu.NavPage instead of this page's Navigation, so the settings
             // page is pushed on that shared stack.
             MasterMenu.NavPage.PushAsync(new DeviceSettingPage(_DevName, devIP));
@@ -184,7 +184,7 @@ namespace CurtainController
         {
             CurtainConnect cConnector = new CurtainConnect();
 
-            var page = AddedDevControlView as AddedDevControlViewModel;
+            var page = AddedDevControlView;
             page.IsBusy = true;
             int res = await cConnector.SendCryptReq(devIP, req, req.Length, 5);
             page.IsBusy = false;

@@ -113,7 +113,7 @@ namespace CurtainController
     public static string DevIP;
     public int GoDeep = 0;
 
-    private static object ConfigSsidPageViewModel;
+    private static ConfigSsidViewModel ConfigSsidPageViewModel;
     public ConfigSsidPage(string devIP)
     {
       InitializeComponent();
@@ -138,7 +138,7 @@ namespace CurtainController
     protected override async void OnAppearing()
     {
       base.OnAppearing();
-      ConfigSsidViewModel thispage = ConfigSsidPageViewModel as ConfigSsidViewModel;
+      ConfigSsidViewModel thispage = ConfigSsidPageViewModel;
       // Subscribes and scans on first appearance, and again when returning from a password page or
       // when a device address is set. Otherwise this page closes itself.
       if (RunOnce == 1)

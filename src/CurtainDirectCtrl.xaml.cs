@@ -31,7 +31,7 @@ namespace CurtainController
             public Boolean Stat {get{return status;} set{status = value;}}
             public int Chan {get{return chan;} set{chan = value;}}
         }
-        static Object CurtainDirectCtrlPageViewModel;
+        static CurtainDirectCtrlViewModel CurtainDirectCtrlPageViewModel;
         public string SSIDname = "";
         public int Registed = 0;
         /// <summary>
@@ -52,7 +52,7 @@ namespace CurtainController
             CurtainDirectCtrlPageViewModel = new CurtainDirectCtrlViewModel();
             BindingContext = CurtainDirectCtrlPageViewModel;
 
-            (CurtainDirectCtrlPageViewModel as CurtainDirectCtrlViewModel).DevName = DevName;
+            CurtainDirectCtrlPageViewModel.DevName = DevName;
             SSIDname = DevName;
 
             CurtainStat stat = new CurtainStat();
@@ -90,7 +90,7 @@ namespace CurtainController
             {
                 RunOnce = 0;
                 Registed = 1;
-                var thispage = CurtainDirectCtrlPageViewModel as CurtainDirectCtrlViewModel;
+                var thispage = CurtainDirectCtrlPageViewModel;
                 // iOS does not send the Android Wi-Fi message, so the link is taken as up at once.
                 // Android waits for an "OK" message before polling.
                 if(Device.RuntimePlatform == "iOS")
@@ -205,7 +205,7 @@ namespace CurtainController
             else
                 ch = Convert.ToString(stat.Chan-1);
 
-            var thispage = CurtainDirectCtrlPageViewModel as CurtainDirectCtrlViewModel;
+            var thispage = CurtainDirectCtrlPageViewModel;
             thispage.IsSending = true;
             int res = await coctrl.SendReq(("http://192.168.10.1/ctrl.cgi?port=" + ch + "&cmd=" + asciicmd),15);
             thispage.IsSending = false;

@@ -13,9 +13,9 @@ namespace CurtainController
     {
         /// <summary>
         /// Static, so a newer DeviceManager replaces the view model that an older instance's
-        /// handlers also cast and use.
+        /// handlers also use.
         /// </summary>
-        static Object DeviceManagerPageViewModel;
+        static DeviceManagerViewModel DeviceManagerPageViewModel;
         public int updatelock=0, pending=0;
 
         public DeviceManager()
@@ -41,11 +41,11 @@ namespace CurtainController
                 }
                 else
                 {
-                    ((DeviceManagerViewModel)DeviceManagerPageViewModel).RefreshDevCmd();
+                    DeviceManagerPageViewModel.RefreshDevCmd();
                 }
             });
 
-                    ((DeviceManagerViewModel)DeviceManagerPageViewModel).RefreshDevCmd();
+                    DeviceManagerPageViewModel.RefreshDevCmd();
         }
 
         void ChangeControlButton(WifiDeviceData devdata)

@@ -100,7 +100,7 @@ namespace CurtainController
 			}
 		}
 
-		public static Object DeviceSettingPageView;
+		private static DeviceSettingPageViewModel DeviceSettingPageView;
 		private String DevIP;
 
 		public Int32 ReqVer;
@@ -113,7 +113,7 @@ namespace CurtainController
 			this.DevIP = devIP;
 			DeviceSettingPageView = new DeviceSettingPageViewModel(this);
 			this.BindingContext = DeviceSettingPageView;
-			(DeviceSettingPageView as DeviceSettingPageViewModel).DeviceName = devName;
+			DeviceSettingPageView.DeviceName = devName;
 		}
 
 		protected async override void OnAppearing()
@@ -122,7 +122,7 @@ namespace CurtainController
 
 			if (this.ReqVer == 1)
 			{
-				if (await (DeviceSettingPage.DeviceSettingPageView as DeviceSettingPage.DeviceSettingPageViewModel).WaitReqVersion() == -1)
+				if (await DeviceSettingPageView.WaitReqVersion() == -1)
 				{
 					await this.Navigation.PopAsync();
 				}
@@ -156,7 +156,7 @@ namespace CurtainController
 
 			connect = new ServerConnect();
 
-			vm = DeviceSettingPage.DeviceSettingPageView as DeviceSettingPage.DeviceSettingPageViewModel;
+			vm = DeviceSettingPageView;
 
 			Devs = HelperDatabase.database.QueryAsync<WifiDeviceDB>(
 				"SELECT * FROM [WifiDeviceDB] WHERE Name=?", vm.DeviceName).Result;

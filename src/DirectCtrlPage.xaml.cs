@@ -128,9 +128,9 @@ namespace CurtainController
 		}
 
 		/// <summary>
-		/// Static, so each new page replaces the view model that OnAppearing reads back by cast.
+		/// Static, so each new page replaces the view model that OnAppearing reads back.
 		/// </summary>
-		static Object DirectCtrlPageViewModel = null;
+		static DirectCtrlViewModel DirectCtrlPageViewModel = null;
 
 		public int GoDeep = 0;
 
@@ -172,7 +172,7 @@ namespace CurtainController
 		                }
 					} else {
 						// process reboot
-						DirectCtrlViewModel thispage = DirectCtrlPageViewModel as DirectCtrlViewModel;
+						DirectCtrlViewModel thispage = DirectCtrlPageViewModel;
 						thispage.IsDelay = true;
 						// iOS require delay show alert after device reboot
 			            await Task.Delay(3000);
@@ -197,7 +197,7 @@ namespace CurtainController
 				}
 			} else if (Device.RuntimePlatform == Device.Android) {
 				// Android need auto created device Access Point
-				DirectCtrlViewModel thispage = DirectCtrlPageViewModel as DirectCtrlViewModel;
+				DirectCtrlViewModel thispage = DirectCtrlPageViewModel;
 				// Unsubscribed in OnDisappearing, so each appearance holds one subscription.
 				MessagingCenter.Subscribe<Messages.SsidMessage>(this, Messages.AppSsidMessage, sender => {
 					thispage.AddSSID = sender.SsidName;

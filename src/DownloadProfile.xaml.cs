@@ -12,10 +12,10 @@ namespace CurtainController
     public partial class DownloadProfile : ContentPage
     {
         /// <summary>
-        /// Static, so it holds the model of the most recently built page; the handlers below cast
-        /// it back to the view model type.
+        /// Static, so it holds the model of the most recently built page; the handlers below
+        /// use it.
         /// </summary>
-        static object DownloadProfileView;
+        static DownloadProfileViewModel DownloadProfileView;
         public string Account;
         public string Password;
         public string lastestDL = "";
@@ -31,7 +31,7 @@ namespace CurtainController
         }
         private void OnEditClick(System.Object sender, System.EventArgs e)
         {
-            var dmodel = (DownloadProfileView as DownloadProfileViewModel);
+            var dmodel = DownloadProfileView;
             // Flipping EditNow also switches the button text between "Edit" and "Done".
             dmodel.EditNow = !dmodel.EditNow;
             dmodel.RefreshPage();
@@ -47,7 +47,7 @@ namespace CurtainController
                 bool answer = await DisplayAlert("Confirm", "Please confirm to download profile:" + DLname, "Confirm", "Cancel");
                 if (answer == true)
                 {
-                    var model = DownloadProfileView as DownloadProfileViewModel;
+                    var model = DownloadProfileView;
                     model.IsDownload = true;
                     int nBytes = await (new ServerDownloadProfile()).Download(DLpath, 15);
                     if (nBytes > 0)

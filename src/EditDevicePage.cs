@@ -8,7 +8,7 @@ namespace CurtainController
     [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class EditDevicePage : ContentPage
     {
-        public static object EditDevicePageView;
+        private static EditDevicePageViewModel EditDevicePageView;
         static WifiDeviceDB DeviceDB;
         class EditDevicePageViewModel : INotifyPropertyChanged
         {
@@ -59,7 +59,7 @@ namespace CurtainController
 
         async void OnSaveClicked(object sender, EventArgs e)
         {
-            EditDevicePageViewModel data = EditDevicePageView as EditDevicePageViewModel;
+            EditDevicePageViewModel data = EditDevicePageView;
             DeviceDB.Name = data.Name;
             data.IsBusy = true;
 
@@ -98,7 +98,7 @@ namespace CurtainController
 
         async void OnDeleteClicked(object sender, EventArgs e)
         {
-            EditDevicePageViewModel data = EditDevicePageView as EditDevicePageViewModel;
+            EditDevicePageViewModel data = EditDevicePageView;
             data.IsBusy = true;
 
             // Rows are deleted only if a device with this serial is stored. Its group memberships

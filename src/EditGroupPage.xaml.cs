@@ -182,7 +182,7 @@ namespace CurtainController
         /// <summary>
         /// Static, so every handler uses the view model of the most recently constructed page.
         /// </summary>
-        static object EditGroupPageViewModel;
+        static EditGroupViewModel EditGroupPageViewModel;
 
         public EditGroupPage(string groupName, int order)
         {
@@ -191,7 +191,7 @@ namespace CurtainController
             EditGroupPage.EditGroupPageViewModel = new EditGroupViewModel(this);
             this.BindingContext = EditGroupPage.EditGroupPageViewModel;
 
-            EditGroupViewModel vm = (EditGroupPage.EditGroupPageViewModel as EditGroupViewModel);
+            EditGroupViewModel vm = EditGroupPage.EditGroupPageViewModel;
 
             int control_Group_Count = HelperDatabase.database.ExecuteScalarAsync<int>
                    ("SELECT COUNT(*) FROM [ControlGroupDB]").Result;
@@ -249,7 +249,7 @@ namespace CurtainController
         protected override void OnAppearing()
         {
             base.OnAppearing();
-            (EditGroupPage.EditGroupPageViewModel as EditGroupViewModel).RefreshPage();
+            EditGroupPage.EditGroupPageViewModel.RefreshPage();
         }
 
         
@@ -269,7 +269,7 @@ namespace CurtainController
                 if (await DisplayAlert("Remove port", "Would you like to remove port :\n" + selectedName, "Remove", "Cancel"))
                 {
                     await HelperDatabase.database.QueryAsync<DevInGroupDB>("DELETE FROM [DevInGroupDB] WHERE ID = ?", devPortID.ToString());
-                    (EditGroupPage.EditGroupPageViewModel as EditGroupViewModel).RefreshPage();
+                    EditGroupPage.EditGroupPageViewModel.RefreshPage();
                 }
 
                 
@@ -280,7 +280,7 @@ namespace CurtainController
 
         private async void OnSaveClicked(object sender, EventArgs e)
         {
-            EditGroupViewModel vm = (EditGroupPage.EditGroupPageViewModel as EditGroupViewModel);
+            EditGroupViewModel vm = EditGroupPage.EditGroupPageViewModel;
             ControlGroupDB controlGroup = new ControlGroupDB();
             controlGroup.Position = vm.GroupOrder;
             controlGroup.Name = vm.GroupName;
@@ -364,7 +364,7 @@ namespace CurtainController
             // that call.
             if(index != -1)
             {
-                EditGroupViewModel vm2 = (EditGroupPage.EditGroupPageViewModel as EditGroupViewModel);
+                EditGroupViewModel vm2 = EditGroupPage.EditGroupPageViewModel;
                 DevInGroupDB devInGroup = new DevInGroupDB();
                 devInGroup.GroupID = -1;
                 // The picker index is used directly on itemDevPort, so the picker must list that

@@ -17,7 +17,7 @@ namespace CurtainController
         /// Static, so every page instance shares one model: the handlers always use the model of
         /// the most recently constructed page.
         /// </summary>
-        private static Object EditScheduleViewModel;
+        private static EditSchedulePageViewModel EditScheduleViewModel;
         public int scheduleID;
         public ScheduleDB currentDB = new ScheduleDB();
         private const string default_box_color = "White";
@@ -283,11 +283,11 @@ namespace CurtainController
             // Delete is offered only when editing an existing schedule; -1 means a new one.
             if (id == -1)
             {
-                (EditScheduleViewModel as EditSchedulePageViewModel).EnbDelete = false;
+                EditScheduleViewModel.EnbDelete = false;
             }
             else
             {
-                (EditScheduleViewModel as EditSchedulePageViewModel).EnbDelete = true;
+                EditScheduleViewModel.EnbDelete = true;
             }
         }
 
@@ -298,48 +298,48 @@ namespace CurtainController
         private void OnBox1Tapped(object sender, EventArgs e)
         {
             currentDB.Sun = !currentDB.Sun;
-            (EditScheduleViewModel as EditSchedulePageViewModel).UpdateDayBox();
+            EditScheduleViewModel.UpdateDayBox();
         }
 
         private void OnBox2Tapped(object sender, EventArgs e)
         {
             currentDB.Mon = !currentDB.Mon;
-            (EditScheduleViewModel as EditSchedulePageViewModel).UpdateDayBox();
+            EditScheduleViewModel.UpdateDayBox();
         }
 
         private void OnBox3Tapped(object sender, EventArgs e)
         {
             currentDB.Tue = !currentDB.Tue;
-            (EditScheduleViewModel as EditSchedulePageViewModel).UpdateDayBox();
+            EditScheduleViewModel.UpdateDayBox();
         }
 
         private void OnBox4Tapped(object sender, EventArgs e)
         {
             currentDB.Wed = !currentDB.Wed;
-            (EditScheduleViewModel as EditSchedulePageViewModel).UpdateDayBox();
+            EditScheduleViewModel.UpdateDayBox();
         }
 
         private void OnBox5Tapped(object sender, EventArgs e)
         {
             currentDB.Thu = !currentDB.Thu;
-            (EditScheduleViewModel as EditSchedulePageViewModel).UpdateDayBox();
+            EditScheduleViewModel.UpdateDayBox();
         }
 
         private void OnBox6Tapped(object sender, EventArgs e)
         {
             currentDB.Fri = !currentDB.Fri;
-            (EditScheduleViewModel as EditSchedulePageViewModel).UpdateDayBox();
+            EditScheduleViewModel.UpdateDayBox();
         }
 
         private void OnBox7Tapped(object sender, EventArgs e)
         {
             currentDB.Sat = !currentDB.Sat;
-            (EditScheduleViewModel as EditSchedulePageViewModel).UpdateDayBox();
+            EditScheduleViewModel.UpdateDayBox();
         }
 
         private async void OnSaveClicked(object sender, EventArgs e)
         {
-            EditSchedulePageViewModel model = EditSchedulePage.EditScheduleViewModel as EditSchedulePageViewModel;
+            EditSchedulePageViewModel model = EditSchedulePage.EditScheduleViewModel;
 
             // An empty ActionStr means no action was picked; a new schedule starts with "".
             if (model.ActionStr.Length == 0)
@@ -420,7 +420,7 @@ namespace CurtainController
                 {
                     // The row is removed before sending, and a failed send does not restore it.
                     await HelperDatabase.database.QueryAsync<ScheduleDB>("DELETE FROM [ScheduleDB] WHERE ID=?", this.scheduleID);
-                    EditSchedulePageViewModel model = EditSchedulePage.EditScheduleViewModel as EditSchedulePageViewModel;
+                    EditSchedulePageViewModel model = EditSchedulePage.EditScheduleViewModel;
                     model.IsBusy = true;
                     CurtainSetSchedule ctrl = new CurtainSetSchedule();
                     // This uses the GroupID loaded in the constructor, since the row is already

@@ -17,7 +17,7 @@ namespace CurtainController
 		/// Static, so each new page replaces it and every instance's handlers then update the
 		/// newest page's view model.
 		/// </summary>
-		private static object MyAccountHomePageViewModel;
+		private static MyAccountHomeViewModel MyAccountHomePageViewModel;
 
 		public MyAccountHome ()
 		{
@@ -42,7 +42,7 @@ namespace CurtainController
 				{
 					CurrentAccount = itemx;
 					// Get global view model
-					var vm = (MyAccountHomePageViewModel as MyAccountHomeViewModel);
+					var vm = MyAccountHomePageViewModel;
 
 					vm.AccountName = itemx.Name;
 					vm.AccountNameInfo = itemx.Name;
@@ -63,7 +63,7 @@ namespace CurtainController
 		void LogoutAccount()
 		{
 			// Get global view model
-			var vm = (MyAccountHomePageViewModel as MyAccountHomeViewModel);
+			var vm = MyAccountHomePageViewModel;
 
 			vm.AccountName = "You're not log in";
 			vm.AccountNameInfo = "";
@@ -91,7 +91,7 @@ namespace CurtainController
 			}
 			else
 			{
-				var vm = (MyAccountHomePageViewModel as MyAccountHomeViewModel);
+				var vm = MyAccountHomePageViewModel;
 				// Create temporay data to storge data info
 				AccountDB account = new AccountDB();
 				account.Name = vm.AccountName;

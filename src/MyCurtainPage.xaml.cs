@@ -9,7 +9,7 @@ namespace CurtainController
 	[XamlCompilation(XamlCompilationOptions.Compile)]
 	public partial class MyCurtainPage : global::Xamarin.Forms.ContentPage
 	{
-		private static object MyCurtainPagePageViewModel;
+		private static MyCurtainPageViewModel MyCurtainPagePageViewModel;
 		public MyCurtainPage ()
 		{
 			InitializeComponent ();
@@ -21,7 +21,7 @@ namespace CurtainController
 		{
 			// Adding a group is refused while a command is running, or when an edit page is
 			// already on top, so double taps cannot push two edit pages.
-			if((MyCurtainPagePageViewModel as MyCurtainPageViewModel).IsBusy)
+			if(MyCurtainPagePageViewModel.IsBusy)
 				return;
 
 			if(Navigation.NavigationStack[Navigation.NavigationStack.Count-1].GetType() == typeof(EditGroupPage))
@@ -34,13 +34,13 @@ namespace CurtainController
 		protected override void OnAppearing()
 		{
 			base.OnAppearing();
-			(MyCurtainPagePageViewModel as MyCurtainPageViewModel).RefreshPage();
+			MyCurtainPagePageViewModel.RefreshPage();
 		}
 
 		async private void OnListItemSelected(object sender, SelectedItemChangedEventArgs e)
 		{
 			// The selection is cleared even when busy so the same row can be tapped again later.
-			if ((MyCurtainPagePageViewModel as MyCurtainPageViewModel).IsBusy)
+			if (MyCurtainPagePageViewModel.IsBusy)
 			{
 				((ListView)sender).SelectedItem = null;
 				return;

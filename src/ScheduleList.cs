@@ -57,7 +57,7 @@ namespace CurtainController
         /// Static, so every SchedulePage shares it; each constructor replaces it, and the handlers
         /// act on the newest page's view model.
         /// </summary>
-        private static object ScheduleViewModel;
+        private static SchedulePageViewModel ScheduleViewModel;
 
         public SchedulePage()
         {
@@ -88,7 +88,7 @@ namespace CurtainController
             // while a fresh row binds does nothing.
             if (item != null && item.OldEnable != item.Enable)
             {
-                var pageModel = ScheduleViewModel as SchedulePageViewModel;
+                var pageModel = ScheduleViewModel;
                 pageModel.IsBusy = true;
                 // Recorded before any await, so another Toggled during the send finds the values
                 // equal and is ignored.
@@ -215,7 +215,7 @@ namespace CurtainController
         protected override void OnAppearing()
         {
             base.OnAppearing();
-            var pageModel = ScheduleViewModel as SchedulePageViewModel;
+            var pageModel = ScheduleViewModel;
             pageModel.RefreshPage();
         }
 
