@@ -51,7 +51,7 @@ namespace CurtainController
                     StopScanDevice();                    
 
                     WifiDeviceDB devdb = new WifiDeviceDB();
-                    string MacAdddr = ((AddDeviceViewModel.ItemDeviceName)e.SelectedItem).DeviceName;
+                    string devSerial = ((AddDeviceViewModel.ItemDeviceName)e.SelectedItem).DeviceName;
                     // The name search starts at row count + 1 and steps up until no row has that
                     // name. With rows named Controller#1, #2 and #4, it tries #4, which is taken,
                     // then settles on #5.
@@ -66,11 +66,11 @@ namespace CurtainController
                     }
                     while (dev_equal.Count != 0);
 
-                    devdb.Serial = MacAdddr;
+                    devdb.Serial = devSerial;
 
                     // Expects at least one stored row for this serial; an empty result makes
                     // devadd[0] throw.
-                    List<WifiAddDeviceDB> devadd = await HelperDatabase.database.QueryAsync<WifiAddDeviceDB>("SELECT * FROM [WifiAddDeviceDB] WHERE Serial=?", MacAdddr);
+                    List<WifiAddDeviceDB> devadd = await HelperDatabase.database.QueryAsync<WifiAddDeviceDB>("SELECT * FROM [WifiAddDeviceDB] WHERE Serial=?", devSerial);
 
                     devdb.IpAddr = devadd[0].IpAddr.Substring(7);
                     devdb.IpAddr = devdb.IpAddr.TrimEnd(new char[] { '/' });

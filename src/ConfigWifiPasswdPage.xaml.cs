@@ -175,8 +175,8 @@ namespace CurtainController
         {
             var client = new HttpClient();
             client.Timeout = new System.TimeSpan(0, 0, timeout);
-            var times = await client.GetStringAsync("http://192.168.10.1/" + arg);
-            return times.Length;
+            var resp = await client.GetStringAsync("http://192.168.10.1/" + arg);
+            return resp.Length;
         }
 
         internal static async Task<bool> CurtainsendCrypt(string devIP, byte[] ssid, byte[] passwd, int timeout)

@@ -176,7 +176,7 @@ namespace CurtainController
 				Int32 FwIndex, WifiIndex;
 				Int32 WifiVer;
 				String WifiFile;
-				Int32 DataIndex;
+				Int32 FwFileSize;
 				Int32 WifiFileSize;
 				String FwFileName;
 
@@ -191,7 +191,7 @@ namespace CurtainController
 					return;
 				}
 
-				DataIndex = Convert.ToInt32(connect.RxData.Substring(8, FwIndex - 8));
+				FwFileSize = Convert.ToInt32(connect.RxData.Substring(8, FwIndex - 8));
 
 				FwIndex += "WIFI_V".Length + 1;
 				WifiVer = Convert.ToInt16(connect.RxData.Substring(FwIndex, 3));
@@ -217,7 +217,7 @@ namespace CurtainController
 						FwFileName = "FW_V" + connect.RxData.Substring(4, 3) + ".bin";
 						ret = await connect.Download(FwFileName, 
 											  	     "/firmware/" + DevDb.Type + "/" + FwFileName, 15);
-						if (DataIndex == ret)
+						if (FwFileSize == ret)
 						{
 							if (await this.DisplayAlert("Confirm", "Please confirm to update firmware\n", "Confirm", "Cancel"))
 							{
@@ -236,7 +236,7 @@ namespace CurtainController
 									{
 										Start += "Upload success:".Length;
 										End = devConnect.RxData.IndexOf("</", Start);
-										if (Convert.ToInt32(devConnect.RxData.Substring(Start, End - Start)) != DataIndex)
+										if (Convert.ToInt32(devConnect.RxData.Substring(Start, End - Start)) != FwFileSize)
 										{
 											ret = 0;
 										}

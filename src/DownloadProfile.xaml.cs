@@ -211,14 +211,14 @@ namespace CurtainController
                             parentPage.lastestDL = cli.RxData;
                             // Splits on '\r' and '\n' as separate characters; RemoveEmptyEntries
                             // drops the empty piece between them, so "a\r\nb\r\n" gives two lines.
-                            foreach (string lie in cli.RxData.Split("\r\n".ToCharArray(), StringSplitOptions.RemoveEmptyEntries))
+                            foreach (string line in cli.RxData.Split("\r\n".ToCharArray(), StringSplitOptions.RemoveEmptyEntries))
                             {
                                 // Fields are name, date, path in that order. Empty fields are
                                 // dropped before counting, so "a,,p" gives Name "a" and Date "p".
                                 // Fields after the third are ignored, and missing ones stay "".
-                                string[] dong = lie.Split(",".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+                                string[] fields = line.Split(",".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
                                 int n = 0; string profileN = ""; string profileD = ""; string profileP = "";
-                                foreach (string w in dong)
+                                foreach (string w in fields)
                                 {
                                     switch (n)
                                     {
@@ -257,11 +257,11 @@ namespace CurtainController
                 // edit mode updates each row's delete flag.
                 if (String.Compare(parentPage.lastestDL, 0, "NACK", 0, 3) != 0)
                 {
-                    foreach (string lie in parentPage.lastestDL.Split("\r\n".ToCharArray(), StringSplitOptions.RemoveEmptyEntries))
+                    foreach (string line in parentPage.lastestDL.Split("\r\n".ToCharArray(), StringSplitOptions.RemoveEmptyEntries))
                     {
-                        string[] dong = lie.Split(",".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+                        string[] fields = line.Split(",".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
                         int n = 0; string profileN = ""; string profileD = ""; string profileP = "";
-                        foreach (string w in dong)
+                        foreach (string w in fields)
                         {
                             switch (n)
                             {

@@ -81,9 +81,9 @@ namespace CurtainController
                 DevInGroup.Clear();
 
                 List<DevInGroupDB> lstDevInGroup = HelperDatabase.database.QueryAsync<DevInGroupDB>("SELECT * FROM [DevInGroupDB] WHERE GroupID='-1'" + " ORDER BY DevPort").Result;
-                foreach (WifiDeviceDB devInGroup in lstWifiDevice)
+                foreach (WifiDeviceDB wifiDevice in lstWifiDevice)
                 {
-                    if (devInGroup.Type.Equals("EMT_Curtain_4O2I"))
+                    if (wifiDevice.Type.Equals("EMT_Curtain_4O2I"))
                     {
                         // Each EMT_Curtain_4O2I device offers ports 1 to 4. Devices of other types
                         // never appear in the picker.
@@ -94,7 +94,7 @@ namespace CurtainController
                             {
                                 // The low byte of DevPort is the port number. A port already in
                                 // the draft is left out of the picker.
-                                if ((devInGroup.ID == lst.DevID) && (port == (lst.DevPort & 0xff)))
+                                if ((wifiDevice.ID == lst.DevID) && (port == (lst.DevPort & 0xff)))
                                 {
                                     found = 1;
                                     break;
@@ -102,7 +102,7 @@ namespace CurtainController
                             }
                             if (found == 0)
                             {
-                                itemDevPort.Add(new ItemDevPort() { Name = devInGroup.Name + " port " + port, DevID = devInGroup.ID, Port = port });
+                                itemDevPort.Add(new ItemDevPort() { Name = wifiDevice.Name + " port " + port, DevID = wifiDevice.ID, Port = port });
                             }
 
                         }
@@ -110,7 +110,7 @@ namespace CurtainController
                 }
 
 
-                List<ItemDevicePort> path = new List<ItemDevicePort>();
+                List<ItemDevicePort> ports = new List<ItemDevicePort>();
                 foreach (DevInGroupDB dev in lstDevInGroup)
                 {
 
@@ -119,7 +119,7 @@ namespace CurtainController
                     List<WifiDeviceDB> lstName = HelperDatabase.database.QueryAsync<WifiDeviceDB>("SELECT * FROM [WifiDeviceDB] WHERE ID=?", (dev.DevPort >> 8).ToString()).Result;
                     if (lstName.Count != 0)
                     {
-                        path.Add(new ItemDevicePort() { DevicePort = lstName[0].Name + " Port#" + (dev.DevPort & 0xff), ID = dev.ID });
+                        ports.Add(new ItemDevicePort() { DevicePort = lstName[0].Name + " Port#" + (dev.DevPort & 0xff), ID = dev.ID });
 
                     }
 
@@ -127,10 +127,10 @@ namespace CurtainController
                 }
                 // Sorts by the display text as a string, so the order is by device name and then
                 // by port text.
-                foreach (ItemDevicePort str in path.OrderBy(o => o.DevicePort).ToList())
+                foreach (ItemDevicePort item in ports.OrderBy(o => o.DevicePort).ToList())
                 {
 
-                    DevInGroup.Add(str);
+                    DevInGroup.Add(item);
                 }
             }
 

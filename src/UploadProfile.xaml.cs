@@ -34,10 +34,10 @@ namespace CurtainController {
             else
             {
                 ManageProfile MP = new ManageProfile();
-                var razlen = await MP.Upload(CurData.Profile, "CurtainSQLite.db3" , 15);
+                var respLen = await MP.Upload(CurData.Profile, "CurtainSQLite.db3" , 15);
                 // Success needs a positive result and a reply whose first three characters are
                 // ACK.
-                if((razlen <= 0) || (String.Compare(MP.Resp,0,"ACK",0,3)!=0))
+                if((respLen <= 0) || (String.Compare(MP.Resp,0,"ACK",0,3)!=0))
                     await DisplayAlert("Error", "Upload fail", "ok");
                 MP = null;
             }
