@@ -55,8 +55,7 @@ namespace CurtainController
                     // The name search starts at row count + 1 and steps up until no row has that
                     // name. With rows named Controller#1, #2 and #4, it tries #4, which is taken,
                     // then settles on #5.
-                    int Total = await HelperDatabase.database.ExecuteScalarAsync<int>("SELECT COUNT(*) FROM [WifiDeviceDB]");
-                    int num2 = Total;
+                    int num2 = await HelperDatabase.database.ExecuteScalarAsync<int>("SELECT COUNT(*) FROM [WifiDeviceDB]");
 
                     List<WifiDeviceDB> dev_equal;
                     do

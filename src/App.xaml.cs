@@ -212,10 +212,8 @@ namespace CurtainController
 						deviceIP = deviceIP.TrimEnd(new Char[] { '/' });
 						// The old row is read before the update so an offline-to-online change can
 						// be detected and reported once.
-						var query = HelperDatabase.database.QueryAsync<WifiDeviceDB>("SELECT * FROM [WifiDeviceDB] WHERE ID=?", devID);
-						List<WifiDeviceDB> statusDB = await query;
-						var query1 = HelperDatabase.database.QueryAsync<WifiDeviceDB>("UPDATE [WifiDeviceDB] SET IpAddr=?, Online='1', Counter='0' WHERE ID=?", deviceIP, devID);
-						await query1;
+						List<WifiDeviceDB> statusDB = await HelperDatabase.database.QueryAsync<WifiDeviceDB>("SELECT * FROM [WifiDeviceDB] WHERE ID=?", devID);
+						await HelperDatabase.database.QueryAsync<WifiDeviceDB>("UPDATE [WifiDeviceDB] SET IpAddr=?, Online='1', Counter='0' WHERE ID=?", deviceIP, devID);
 						if ((statusDB.Count > 0) &&
 							(statusDB[0].Online == false))
 						{	// off line to online, sent status
@@ -231,8 +229,7 @@ namespace CurtainController
 					{	// can not found mark DB to off line.
 						// Counter -1 means the next poll pings the device over HTTP, and one more
 						// failure takes it offline.
-						var query1 = HelperDatabase.database.QueryAsync<WifiDeviceDB>("UPDATE [WifiDeviceDB] SET Counter='-1' WHERE ID=?", devID);
-						await query1;
+						await HelperDatabase.database.QueryAsync<WifiDeviceDB>("UPDATE [WifiDeviceDB] SET Counter='-1' WHERE ID=?", devID);
 					}
 				}
 				catch (OperationCanceledException cex)
@@ -292,7 +289,7 @@ namespace CurtainController
 								await HelperDatabase.database.InsertAsync(devDB);
 
 								UpnpMsg.FoundDevice fndmgs = new UpnpMsg.FoundDevice();
-								fndmgs.DeviceSerial = deviceInfo.SerialNumber; ;
+								fndmgs.DeviceSerial = deviceInfo.SerialNumber;
 								fndmgs.EndSearch = false;
 								MessagingCenter.Send(fndmgs, UpnpMsg.UPNP_RESP);
 
@@ -321,8 +318,8 @@ namespace CurtainController
 			});
 			// Every stored device starts offline, so the first round finds each one again by UUID
 			// and refreshes its IP address.
-			var query1 = await HelperDatabase.database.QueryAsync<WifiDeviceDB>("UPDATE [WifiDeviceDB] SET Online = '0'"); // clear all online status
-			var query2 = await HelperDatabase.database.QueryAsync<WifiDeviceDB>("UPDATE [WifiDeviceDB] SET Counter = '0'"); // clear all counter status
+			await HelperDatabase.database.QueryAsync<WifiDeviceDB>("UPDATE [WifiDeviceDB] SET Online = '0'"); // clear all online status
+			await HelperDatabase.database.QueryAsync<WifiDeviceDB>("UPDATE [WifiDeviceDB] SET Counter = '0'"); // clear all counter status
 
 			// get account info.
 			var accountInfo = await HelperDatabase.database.QueryAsync<AccountDB>("SELECT * from [AccountDB] WHERE ID = '0'");
@@ -359,8 +356,7 @@ namespace CurtainController
 							Device.StartTimer(new TimeSpan(0, 0, 9), () => { state = upnptaskState.sInit; return false; });
 							break;
 						}
-						query1 = await HelperDatabase.database.QueryAsync<WifiDeviceDB>("SELECT * FROM [WifiDeviceDB]");
-						query = query1;
+						query = await HelperDatabase.database.QueryAsync<WifiDeviceDB>("SELECT * FROM [WifiDeviceDB]");
 						state = upnptaskState.sPollChild;
 						if (query.Count == 0)
                         {
@@ -570,7 +566,7 @@ namespace CurtainController
                     // 0x05 = 165.
                     highOrder = Convert.ToInt32((s[idx].ToString() + "0"), 16);
 					lowOrder = Convert.ToInt32(("0" + s[idx + 1].ToString()), 16);
-					numericalValue = (ushort)highOrder + (ushort)lowOrder;
+					numericalValue = highOrder + lowOrder;
                 }
                 catch (Exception e)
                 {

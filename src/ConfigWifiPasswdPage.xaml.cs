@@ -184,7 +184,7 @@ namespace CurtainController
             CurtainConnect curtainConn = new CurtainConnect();
 
             var data = new Byte[ssid.Length+passwd.Length+2+3];
-            data[0] = 4;  //WIFI_CFG_SET  
+            data[0] = (byte)CurtainConnect.CryptCmd.cSaveCfg;  //WIFI_CFG_SET  
             data[1] = (Byte)(ssid.Length+passwd.Length+2);  //length of cmd
             int index = 2;
             for (int i = 0; i < ssid.Length; i++)

@@ -93,8 +93,7 @@ namespace CurtainController
             try
             {
                 HttpResponseMessage response = await httpClient.GetAsync(uri, cts.Token);
-                CancellationToken ct = cts.Token;
-                ct.ThrowIfCancellationRequested();
+                cts.Token.ThrowIfCancellationRequested();
                 string rxStr = await response.Content.ReadAsStringAsync();
                 RxData = rxStr;
                 cts = null;
@@ -184,8 +183,7 @@ namespace CurtainController
                 uri = "http://" + ip + "/HttpCmd.cgi?" + App.ByteArrayToHexString(encrypted);
 
                 HttpResponseMessage response = await httpClient.GetAsync(uri, cts.Token);
-                CancellationToken ct = cts.Token;
-                ct.ThrowIfCancellationRequested();
+                cts.Token.ThrowIfCancellationRequested();
                 string rxStr = await response.Content.ReadAsStringAsync();
                 RxData = rxStr;
                 cts = null;

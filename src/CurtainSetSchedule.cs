@@ -139,7 +139,7 @@ namespace CurtainController
                     {
                         if (list5[0].Online)
                         {
-                            data[0] = 0x05; // Normal Command
+                            data[0] = (byte)CurtainConnect.CryptCmd.cSchedule; // Normal Command
                             // The length counts only the payload after the command and length
                             // bytes.
                             data[1] = (byte)(cnt - 2); // length

@@ -96,9 +96,9 @@ namespace CurtainController
         {
             // Replaces the navigation stack with a new detail page and returns true, so the
             // platform's default back handling never runs.
-            Page navpage = (Page)Activator.CreateInstance(typeof(MasterMenuDetail));
+            Page navpage = new MasterMenuDetail();
             navpage.Title = "Curtain Controller";
-            MasterMenu menu = (MasterMenu)((App)Application.Current).MainPage;
+            MasterMenu menu = (MasterMenu)Application.Current.MainPage;
             MasterMenu.NavPage = new NavigationPage(navpage);
             menu.Detail = MasterMenu.NavPage;
 

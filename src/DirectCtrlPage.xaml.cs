@@ -189,9 +189,9 @@ namespace CurtainController
 					App.PauseMain = false;
 					// Replaces the detail navigation stack with a fresh main page, the same as the
 					// back button does.
-					Page detailPage = (Page)Activator.CreateInstance(typeof(MasterMenuDetail));
+					Page detailPage = new MasterMenuDetail();
 					detailPage.Title = "Curtain Controller";
-					MasterMenu Master = (MasterMenu)((App)Application.Current).MainPage;
+					MasterMenu Master = (MasterMenu)Application.Current.MainPage;
 					MasterMenu.NavPage = new NavigationPage(detailPage);
 					Master.Detail = MasterMenu.NavPage;
 				}
@@ -229,9 +229,9 @@ namespace CurtainController
 
 		protected override bool OnBackButtonPressed()
 		{
-			Page detailPage = (Page)Activator.CreateInstance(typeof(MasterMenuDetail));
+			Page detailPage = new MasterMenuDetail();
 			detailPage.Title = "Curtain Controller";
-			MasterMenu Master = (MasterMenu)((App)Application.Current).MainPage;
+			MasterMenu Master = (MasterMenu)Application.Current.MainPage;
 			MasterMenu.NavPage = new NavigationPage(detailPage);
 			Master.Detail = MasterMenu.NavPage;
 			// Returning true consumes the back press, so the default pop does not run.

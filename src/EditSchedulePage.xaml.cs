@@ -185,7 +185,7 @@ namespace CurtainController
                 get { return ctrlGroupSelected; }
                 // The new value is used directly as an index into itemGroupName. Anything outside
                 // 0..Count-1, including -1, throws ArgumentOutOfRangeException.
-                set { ctrlGroupSelected = value; OnPropertyChanged("CtrlGroupSelected"); ItemGroupName selected = new ItemGroupName(); selected = itemGroupName[ctrlGroupSelected]; GroupID = selected.GroupID; }
+                set { ctrlGroupSelected = value; OnPropertyChanged("CtrlGroupSelected"); GroupID = itemGroupName[ctrlGroupSelected].GroupID; }
             }
 
             public int GroupID

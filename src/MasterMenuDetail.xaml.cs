@@ -37,7 +37,7 @@ namespace CurtainController
 		{
 			// Assumes App.MainPage is a MasterMenu; otherwise the cast throws.
 			var MMrootPage = 
-				(MasterMenu)(Xamarin.Forms.Application.Current as App).MainPage;
+				(MasterMenu)Application.Current.MainPage;
 			// Each tap wraps the page in a fresh NavigationPage, so the previous detail stack is
 			// replaced, and the shared MasterMenu.NavPage is kept pointing at it.
 			MasterMenu.NavPage = new NavigationPage(page);
@@ -46,41 +46,41 @@ namespace CurtainController
 
 		void OnBox1Tapped(object sender, EventArgs e)
 		{
-			var MyCurtainpage = (Page)Activator.CreateInstance(typeof(MyCurtainPage));
+			var MyCurtainpage = new MyCurtainPage();
 			MyCurtainpage.Title = "My Curtain";
 			NewDetailPage(MyCurtainpage);
 		}
 
 		void OnBox2Tapped(object sender, EventArgs e)
 		{
-			var SchedulePage = (Page)Activator.CreateInstance(typeof(SchedulePage));
+			var SchedulePage = new SchedulePage();
 			SchedulePage.Title = "Schedule";
 			NewDetailPage(SchedulePage);
 		}
 
 		void OnBox3Tapped(object sender, EventArgs e)
 		{
-			var DeviceManager = (Page)Activator.CreateInstance(typeof(DeviceManager));
+			var DeviceManager = new DeviceManager();
 			DeviceManager.Title = "Device Manager";
 			NewDetailPage(DeviceManager);
 		}
 		void OnBox4Tapped(object sender, EventArgs e)
 		{
-			var DirectCtrlPage = (Page)Activator.CreateInstance(typeof(DirectCtrlPage));
+			var DirectCtrlPage = new DirectCtrlPage();
 			DirectCtrlPage.Title = "Direct Control";
 			NewDetailPage(DirectCtrlPage);
 		}
 
 		void OnBox5Tapped(object sender, EventArgs e)
 		{
-			var AccountSettingPage = (Page)Activator.CreateInstance(typeof(MyAccountHome));
+			var AccountSettingPage = new MyAccountHome();
 			AccountSettingPage.Title = "My Account";
 			NewDetailPage(AccountSettingPage);
 		}
 
 		void OnBox6Tapped(object sender, EventArgs e)
 		{
-			var AboutPage = (Page)Activator.CreateInstance(typeof(AboutPage));
+			var AboutPage = new AboutPage();
 			AboutPage.Title = "About";
 			NewDetailPage(AboutPage);
 		}

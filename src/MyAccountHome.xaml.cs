@@ -145,9 +145,9 @@ namespace CurtainController
 		{
 			// The detail is replaced with a fresh home navigation stack; returning true stops the
 			// default back handling.
-			Page page2 = (Page)Activator.CreateInstance(typeof(MasterMenuDetail));
+			Page page2 = new MasterMenuDetail();
 			page2.Title = "Curtain Controller";
-			MasterMenu rootPage = (MasterMenu)(Application.Current as App).MainPage;
+			MasterMenu rootPage = (MasterMenu)Application.Current.MainPage;
 			MasterMenu.NavPage = new NavigationPage(page2);
 			rootPage.Detail = MasterMenu.NavPage;
 			return true;

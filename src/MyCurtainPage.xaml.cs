@@ -62,10 +62,10 @@ namespace CurtainController
 
 			// Back does not pop this page; it replaces the whole detail with a new navigation
 			// stack rooted at the home page, and returning true stops the default back action.
-			Page SecondPage = (Page)Activator.CreateInstance(typeof(MasterMenuDetail));
+			Page SecondPage = new MasterMenuDetail();
 			SecondPage.Title = "Curtain Controller";
 
-			MasterMenu root = (MasterMenu) (Application.Current as App).MainPage;
+			MasterMenu root = (MasterMenu)Application.Current.MainPage;
 
 			NavPage = new NavigationPage(SecondPage);
 			MasterMenu.NavPage = NavPage;   // refresh navigate variable

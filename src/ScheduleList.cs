@@ -104,7 +104,7 @@ namespace CurtainController
                     CurtainSetSchedule setCfg = new CurtainSetSchedule();
 
                     // Zero means every device accepted the schedule.
-                    if (await setCfg.SendCfg(sItem.GroupID, (byte)1) == 0)
+                    if (await setCfg.SendCfg(sItem.GroupID, 1) == 0)
                     {
                         sItem.Sync = true;
                         await HelperDatabase.database.UpdateAsync(sItem);
@@ -233,9 +233,9 @@ namespace CurtainController
         {
             // Back doesn't pop. It installs a new navigation stack rooted at MasterMenuDetail.
             // Returning true blocks the default back handling.
-            Page NextPage = (Page)Activator.CreateInstance(typeof(MasterMenuDetail));
+            Page NextPage = new MasterMenuDetail();
             NextPage.Title = "Curtain Controller";
-            MasterMenu RootPage = ((Application.Current as App).MainPage as MasterMenu);
+            MasterMenu RootPage = (Application.Current.MainPage as MasterMenu);
             MasterMenu.NavPage = new NavigationPage(NextPage);
             RootPage.Detail = MasterMenu.NavPage;
             return true;

@@ -158,7 +158,7 @@ namespace CurtainController
                     if (byteData != null && byteData.Length > 0)
                     {
                         var folder = PCLStorage.FileSystem.Current.LocalStorage;
-                        var file = await folder.CreateFileAsync("CurtainSQLite.db3",
+                        var file = await folder.CreateFileAsync(App.dbNAME,
                             PCLStorage.CreationCollisionOption.ReplaceExisting);
                         using (var stream = await file.OpenAsync(PCLStorage.FileAccess.ReadAndWrite))
                         {

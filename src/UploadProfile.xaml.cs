@@ -34,7 +34,7 @@ namespace CurtainController {
             else
             {
                 ManageProfile MP = new ManageProfile();
-                var respLen = await MP.Upload(CurData.Profile, "CurtainSQLite.db3" , 15);
+                var respLen = await MP.Upload(CurData.Profile, App.dbNAME, 15);
                 // Success needs a positive result and a reply whose first three characters are
                 // ACK.
                 if((respLen <= 0) || (String.Compare(MP.Resp,0,"ACK",0,3)!=0))
