@@ -1,5 +1,9 @@
 using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.ComponentModel;
 using System.Runtime.CompilerServices;
+using System.Threading.Tasks;
 using System.Diagnostics.CodeAnalysis;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
@@ -7,7 +11,7 @@ using Xamarin.Forms.Xaml;
 namespace CurtainController
 {
 	[XamlCompilation(XamlCompilationOptions.Compile)]
-	public partial class MyCurtainPage : global::Xamarin.Forms.ContentPage
+	public partial class MyCurtainPage : ContentPage
 	{
 		private static MyCurtainPageViewModel MyCurtainPagePageViewModel;
 		public MyCurtainPage ()
@@ -89,17 +93,17 @@ namespace CurtainController
 
 		}
 
-		private class MyCurtainPageViewModel : System.ComponentModel.INotifyPropertyChanged
+		private class MyCurtainPageViewModel : INotifyPropertyChanged
 		{
-			public System.Collections.ObjectModel.ObservableCollection<ControlGroupDB> itemGroupData { get; }
+			public ObservableCollection<ControlGroupDB> itemGroupData { get; }
 			private MyCurtainPage parentPage;
 			private uint FlagRes;
-			static private System.Collections.Generic.List<string> FailDev = new System.Collections.Generic.List<string>();
+			static private List<string> FailDev = new List<string>();
 
 			public MyCurtainPageViewModel(MyCurtainPage parent)
 			{
 				parentPage = parent;
-				itemGroupData = new System.Collections.ObjectModel.ObservableCollection<ControlGroupDB>();
+				itemGroupData = new ObservableCollection<ControlGroupDB>();
 			}
 
 			public void RefreshPage()
@@ -107,12 +111,12 @@ namespace CurtainController
 				itemGroupData.Clear();
 				// Blocking on Result runs the query synchronously, so the list is fully loaded
 				// before the page shows it; rows are ordered by Position, then Name.
-				System.Collections.Generic.List<ControlGroupDB> ListGroup = HelperDatabase.database.QueryAsync<ControlGroupDB>("SELECT * FROM [ControlGroupDB] ORDER BY Position,Name").Result;
+				List<ControlGroupDB> ListGroup = HelperDatabase.database.QueryAsync<ControlGroupDB>("SELECT * FROM [ControlGroupDB] ORDER BY Position,Name").Result;
 				foreach (var list in ListGroup)
 					itemGroupData.Add(list);
 			}
 
-			async private System.Threading.Tasks.Task SendCtrl(string uri, int taskno)
+			async private Task SendCtrl(string uri, int taskno)
 			{
 				for (int i = 3; i > 0 ; i--)
 				{
@@ -130,7 +134,7 @@ namespace CurtainController
 				}
 			}
 
-			async private System.Threading.Tasks.Task SendCtrlCrypt(string devIP, string devName, byte[] req, int taskno)
+			async private Task SendCtrlCrypt(string devIP, string devName, byte[] req, int taskno)
 			{
 				// Each attempt uses a fresh connection; the request is tried at most three times.
 				for (int i = 3; i > 0; i--)
@@ -156,13 +160,13 @@ namespace CurtainController
 				}
 			}
 
-			private async System.Threading.Tasks.Task SendGroupCmd(CurtainConnect.CryptCmd cmd, int groupID)
+			private async Task SendGroupCmd(CurtainConnect.CryptCmd cmd, int groupID)
 			{
-				System.Collections.Generic.List<System.Threading.Tasks.Task> Qtask = new System.Collections.Generic.List<System.Threading.Tasks.Task>();
+				List<Task> Qtask = new List<Task>();
 				int taskCount = 0;
 				FlagRes = 0;
 
-				System.Collections.Generic.List<DevInGroupDB> ListDevInGroup = HelperDatabase.database.QueryAsync<DevInGroupDB>("SELECT * FROM [DevInGroupDB] WHERE GroupID=?", groupID).Result;
+				List<DevInGroupDB> ListDevInGroup = HelperDatabase.database.QueryAsync<DevInGroupDB>("SELECT * FROM [DevInGroupDB] WHERE GroupID=?", groupID).Result;
 				FailDev.Clear();
 				while (ListDevInGroup.Count > 0)
 				{
@@ -190,7 +194,7 @@ namespace CurtainController
 
 					if (bitMap != 0)
 					{
-						System.Collections.Generic.List<WifiDeviceDB> ListDev = HelperDatabase.database.QueryAsync<WifiDeviceDB>("SELECT * FROM [WifiDeviceDB] WHERE ID=?", ListID).Result;
+						List<WifiDeviceDB> ListDev = HelperDatabase.database.QueryAsync<WifiDeviceDB>("SELECT * FROM [WifiDeviceDB] WHERE ID=?", ListID).Result;
 						// A group entry whose device row no longer exists is dropped without being
 						// counted as a failure.
 						if (ListDev.Count == 0)
@@ -209,7 +213,7 @@ namespace CurtainController
 				}
 
 				if(taskCount > 0)
-					await System.Threading.Tasks.Task.WhenAll(Qtask);
+					await Task.WhenAll(Qtask);
 
 				if (FlagRes != 0)
 				{
@@ -276,10 +280,10 @@ namespace CurtainController
 				}
 			}
 
-			public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
+			public event PropertyChangedEventHandler PropertyChanged;
 			void OnPropertyChanged([CallerMemberName] string propertyName = "")
 			{
-				PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(propertyName));
+				PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
 			}
 		}
 	}

@@ -1,10 +1,10 @@
-#pragma warning disable 1591
-
 using System;
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
 
 namespace CurtainController {
-	[global::Xamarin.Forms.Xaml.XamlCompilationAttribute(global::Xamarin.Forms.Xaml.XamlCompilationOptions.Compile)]
-	public partial class UploadProfile : global::Xamarin.Forms.ContentPage {
+	[XamlCompilation(XamlCompilationOptions.Compile)]
+	public partial class UploadProfile : ContentPage {
 		
 		public UploadProfile() {
 			InitializeComponent();
@@ -51,4 +51,3 @@ namespace CurtainController {
         }
     }
 }
-#pragma warning restore 1591
