@@ -125,15 +125,13 @@ namespace CurtainController
 
         async private void OnSaveClicked(object sender, EventArgs e)
         {
-            var viewModel = BindingContext;
-
             Submited = 1;
 
             if (DevIP.Length == 0)
             {
                 try
                 {
-                    var respCode = await CommandreqGetAsync("savecfg.cgi?ssid=" + Uri.EscapeDataString(SSIDentry.Text ?? "") + "&passwd=" + Uri.EscapeDataString(PASSWDentry.Text ?? ""), 10);
+                    await CommandreqGetAsync("savecfg.cgi?ssid=" + Uri.EscapeDataString(SSIDentry.Text ?? "") + "&passwd=" + Uri.EscapeDataString(PASSWDentry.Text ?? ""), 10);
                 }
                 catch (Exception)
                 {
